@@ -41,7 +41,7 @@ namespace TELTATRO.CloudWpfKit
             {
                 // Nothing is cached here, so every read of Image builds a new Url and asks the
                 // shared image manager again.
-                return ApplicationResources.Shared.ExternalImageManager.GetTransparentImage( new Url( CloudPaneResourceUrls.BindProjectImage ), false );
+                return AppKit.ApplicationResources.Shared.ExternalImageManager.GetTransparentImage( new Url( CloudPaneResourceUrls.BindProjectImage ), false );
             }
         }
     }

@@ -4,12 +4,9 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Controls;
 using TELTATRO.AppKit;
-using TELTATRO.AppKit.ApplicationResources.Installer;
 using TELTATRO.CloudKit;
-using TELTATRO.CloudKit.Models.Account;
-using TELTATRO.CloudKit.Models.Files;
-using TELTATRO.CloudKit.Models.License;
-using TELTATRO.CloudKit.Models.Project;
+using TELTATRO.CloudApiKit.Models.License;
+using TELTATRO.CloudApiKit.Models.Project;
 using TELTATRO.CoreKit;
 using TELTATRO.WpfKit;
 
@@ -144,7 +141,7 @@ namespace TELTATRO.CloudWpfKit
                 mModel.UserProjects = new ObservableCollection<ProjectSimplifiedModel>();
             }
 
-            var permissions = new List<CloudKit.Models.Permissions.PermissionModel>();
+            var permissions = new List<CloudApiKit.Models.Permissions.PermissionModel>();
             if (!mModel.LicensePermissionCache.TryGetValue(mModel.SelectedLicense.Id, out permissions))
             {
                 permissions = await Controller.GetUserPermissionsForLicense(mModel.SelectedLicense.Id);

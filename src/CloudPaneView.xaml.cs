@@ -16,12 +16,16 @@ using TELTATRO.CoreKit;
 using TELTATRO.WpfKit;
 using TELTATRO.CloudKit;
 using TELTATRO.AppKit;
-using TELTATRO.CloudKit.Models.Identity;
-using TELTATRO.CloudKit.Models.Permissions;
-using TELTATRO.CloudKit.Models.Project;
-using TELTATRO.CloudKit.Models.License;
+using TELTATRO.CloudApiKit.Models.Identity;
+using TELTATRO.CloudApiKit.Models.Permissions;
+using TELTATRO.CloudApiKit.Models.Project;
+using TELTATRO.CloudApiKit.Models.License;
 
 using Application = TELTATRO.AppKit.Application;
+using TELTATRO.CloudApiKit.ViewModels;
+using TELTATRO.CloudApiKit.Interfaces;
+using TELTATRO.CloudApiKit.Helpers;
+using TELTATRO.CloudApiKit.Enums;
 
 namespace TELTATRO.CloudWpfKit
 {
@@ -92,7 +96,7 @@ namespace TELTATRO.CloudWpfKit
                 {
                     (new System.Threading.Thread(() =>
                     {
-                        mController.InitRemoteIfBoundAndMissing(this, Model).Wait();
+                        mController.InitRemoteIfBoundAndMissingAsync(null).Wait();
                     })).Start();
                 }
             };
@@ -381,7 +385,7 @@ namespace TELTATRO.CloudWpfKit
                             // provider allows only pushes.
                             if (scprovider == null)
                             {
-                                mController.BindRepotoProject(editor, project);
+                                mController.BindRepoToProjectAsync(editor, project);
                                 UA.ConfirmOK(S.Get(27, "Bind Successful"));
                             }
                             else if (scprovider != null && scprovider.IsGit)
@@ -640,7 +644,7 @@ namespace TELTATRO.CloudWpfKit
             // The project is cleared before the controller logs out.
             CleanupOnLogout();
 
-            mController.Logout();
+            mController.LogoutAsync();
             return true;
         }
 
@@ -679,14 +683,14 @@ namespace TELTATRO.CloudWpfKit
                 // permission is used only to choose the error message below.
                 var canPull = Provider.CanPullFromRemote(RootEditor, proj.ContentCentralId);
                 var canPush = Provider.CanPushToRemote(RootEditor, proj.ContentCentralId);
-                if (canPull == CloudPermissonStatus.Granted)
+                if (canPull == CloudPermissionStatus.Granted)
                 {
                     // Hack: Branch setup
                     if (Application.Shared.PrimaryMdiEditor.SourceControlProvider.IsGit)
                     {
                         Thread t1 = new Thread(()=>
                             {
-                                Controller.InitRemoteIfBoundAndMissing(this, Model).Wait();
+                                Controller.InitRemoteIfBoundAndMissingAsync(proj.ContentCentralId).Wait();
                             });
                         t1.Start();
                         t1.Join();
@@ -722,7 +726,7 @@ namespace TELTATRO.CloudWpfKit
                             {
                                // Creates the local repository in the project's base folder and
                                // assigns it both as the editor's CloudProvider and as cso.
-                               Task<IDistributedProvider> t = Controller.InitDatabaseAndAssignWorkdir(this, Model, proj.ContentCentralId.Value, proj.SourceUrl.ToBaseUrl());
+                               Task<IDistributedProvider> t = Controller.InitDatabaseAndAssignWorkdirAsync(this, proj.ContentCentralId.Value, proj.SourceUrl.ToBaseUrl());
                                t.Wait();
                                cso = Application.Shared.PrimaryMdiEditor.CloudProvider = t.Result;
                             });
@@ -735,25 +739,25 @@ namespace TELTATRO.CloudWpfKit
                     string msg = string.Empty;
                     switch (canPush)
                     {
-                        case CloudPermissonStatus.ProjectDeleted:
+                        case CloudPermissionStatus.ProjectDeleted:
                             msg = S.Get(106, "Unable to push. The project on TorbeTra Central has been deleted.");
                             break;
-                        case CloudPermissonStatus.ProjectArchived:
+                        case CloudPermissionStatus.ProjectArchived:
                             msg = S.Get(105, "Unable to push. The project on TorbeTra Central has been archived.");
                             break;
-                        case CloudPermissonStatus.ProjectLocked:
+                        case CloudPermissionStatus.ProjectLocked:
                             msg = S.Get(104, "You do not have permission to push (upload) files to this TorbeTra Central project.");
                             break;
-                        case CloudPermissonStatus.ProjectNoPermission:
+                        case CloudPermissionStatus.ProjectNoPermission:
                             msg = S.Get(103, "You do not have permission to push (upload) files to this TorbeTra Central license.");
                             break;
-                        case CloudPermissonStatus.LicenseExpired:
+                        case CloudPermissionStatus.LicenseExpired:
                             msg = S.Get(41, "Your TorbeTra Central license has expired. Please contact Sales at +1-555-0100 Option 1 or email: sales@vendor.example");
                             break;
-                        case CloudPermissonStatus.TeamDeleted:
+                        case CloudPermissionStatus.TeamDeleted:
                             msg = S.Get(108, "You do not have permission to push (upload) files to this TorbeTra Central project.");
                             break;
-                        case CloudPermissonStatus.TeamLocked:
+                        case CloudPermissionStatus.TeamLocked:
                             msg = S.Get(107, "Unable to push. The project on TorbeTra Central has been locked.");
                             break;
                         default:

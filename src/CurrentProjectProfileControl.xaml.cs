@@ -2,13 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using TELTATRO.AppKit;
 using TELTATRO.AppKit.ApplicationResources.Shared;
-using TELTATRO.CloudKit.Models.Brand;
-using TELTATRO.CloudKit.Models.Files;
-using TELTATRO.CloudKit.Models.Identity;
-using TELTATRO.CloudKit.Models.JobTool;
-using TELTATRO.CloudKit.Models.Project;
-using TELTATRO.CloudKit.Models.Tools;
-using TELTATRO.CloudKit.Models.Users;
+using TELTATRO.CloudApiKit.Models.Identity;
+using TELTATRO.CloudApiKit.Models.Project;
 using TELTATRO.CoreKit;
 using TELTATRO.WpfKit;
 

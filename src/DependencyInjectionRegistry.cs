@@ -20,17 +20,18 @@ namespace TELTATRO.CloudWpfKit
 	{
 		public DependencyInjectionRegistry()
 		{
-			For<BindProjectWindow>();
+			For<Dialogs.BindProjectWindow>();
 			For<BindProjectWindowViewModel>();
-			For<ImportProjectWindow>();
+			For<Dialogs.ImportProjectWindow>();
 			For<CloudPaneViewModel>();
 			For<CloudPaneProjectViewModel>();
 			For<IDialogService>().Use<DialogService>();
 			For<CentralLoginDialog>();
 			For<CentralLoginDialogViewModel>();
 			For<TitleBarLoginControlViewModel>();
+			For<IDraneMexProvider>().Use<DraneMexController>().Singleton();
 			// The cloud pane is a single shared instance, retrievable by the name "DraneMex".
-			For<IPaneView>().Use<CloudPaneView>().Named("DraneMex").Singleton();
+			For<IPaneView>().Use<CloudPane.CloudPaneView>().Named("DraneMex").Singleton();
 		}
 	}
 }

@@ -15,16 +15,16 @@ using MessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
 using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
 using DialogResult = System.Windows.Forms.DialogResult;
 using Application = TELTATRO.AppKit.Application;
-using TELTATRO.CloudKit.Models.SourceControl;
+using TELTATRO.CloudApiKit.Models.SourceControl;
 using TELTATRO.CatapultProjectKit;
 using TELTATRO.CloudKit;
-using TELTATRO.CloudKit.Models.Project;
-using TELTATRO.CloudKit.Models.Common;
+using TELTATRO.CloudApiKit.Models.Project;
+using TELTATRO.CloudApiKit.Models.Common;
 using System.Threading;
 using System.Threading.Tasks;
-using TELTATRO.CloudKit.Models.Permissions;
-using TELTATRO.CloudKit.Models.License;
-using TELTATRO.CloudKit.Models.Identity;
+using TELTATRO.CloudApiKit.Models.Permissions;
+using TELTATRO.CloudApiKit.Models.License;
+using TELTATRO.CloudApiKit.Models.Identity;
 using TELTATRO.CloudKit.Domain.Projects;
 using TELTATRO.CloudKit.Domain;
 using TELTATRO.LicensingKit;
@@ -32,6 +32,10 @@ using TELTATRO.CoreKit;
 using TELTATRO.CommonInterfacesKit;
 using TELTATRO.CatapultMdiEditorKit;
 using IO = System.IO;
+using TELTATRO.CloudApiKit.ViewModels;
+using TELTATRO.CloudApiKit.Interfaces;
+using TELTATRO.CloudApiKit.Helpers;
+using TELTATRO.CloudApiKit.Enums;
 
 
 namespace TELTATRO.CloudWpfKit
@@ -50,6 +54,7 @@ namespace TELTATRO.CloudWpfKit
 			mModel = model;
 
 			IntializeCaches ();
+			Initialize (new ServerLocation { ApiPath = model.SelectedServer.Api, PortalPath = model.SelectedServer.Portal });
 		}
 
 		public void Initialize (ServerLocation server)
@@ -63,9 +68,25 @@ namespace TELTATRO.CloudWpfKit
 		    return await mClient.Login (username, password);
 		}
 
-		public void Logout ()
+		public Task LogoutAsync ()
 		{
 			CleanUp ();
+			return Task.CompletedTask;
+		}
+
+		/// <summary>
+		/// Shows the project's login dialog; on success its session is taken by a client for the
+		/// address it names, and the account is looked up.
+		/// </summary>
+		public async Task ShowLoginDialog ()
+		{
+			var response = TorbeTraContainer.Shared.Resolve<IDialogService> ().ShowLoginDialog ();
+			if (response?.Success != true || response.Result == null)
+				return;
+
+			mClient = new DraneMexClient (response.Result.ApiUrl, "YOUR_CLIENT_ID");
+			mClient.TakeSession (response.Result.AuthSession);
+			await AfterLoginLookups ();
 		}
 
 		public async Task<bool> Authorize()
@@ -74,6 +95,11 @@ namespace TELTATRO.CloudWpfKit
 		}
 
 		public CloudViewModel Model
+		{
+			get { return mModel; }
+		}
+
+		public DraneMexModel DraneMexModel
 		{
 			get { return mModel; }
 		}
@@ -118,25 +144,25 @@ namespace TELTATRO.CloudWpfKit
 
 		}
 
-		public CloudPermissonStatus CanPushToRemote (IWin32Window window, long? projectID = null)
+		public CloudPermissionStatus CanPushToRemote (IWin32Window window, long? projectID = null)
 		{
 			// Storage is checked only when a licence is already selected. With no licence, the
 			// permission check alone decides.
 			if (mModel.SelectedLicense != null)
 				if (!CentralHasSufficientStorageForPush (mModel.SelectedLicense.Id, (projectID == null) ? null : (int?)projectID))
-					return CloudPermissonStatus.InsufficientServerStorage;
+					return CloudPermissionStatus.InsufficientServerStorage;
 
 			// Push checks project status, so archived or inactive projects are refused. Pull in
 			// CanPullFromRemote skips that check.
 			return CheckPermissions (window, projectID, TELTATRO.CloudKit.Domain.ClaimType.GitPush.ToString (), true);
 		}
 
-		public CloudPermissonStatus CanPullFromRemote (IWin32Window window, long? projectID = null)
+		public CloudPermissionStatus CanPullFromRemote (IWin32Window window, long? projectID = null)
 		{
 			return CheckPermissions (window, projectID, TELTATRO.CloudKit.Domain.ClaimType.GitFetch.ToString (), false);
 		}
 
-		public void SaveKey(IUrl working)
+		public void SaveAuthentication(IUrl working)
 		{
 		    using (var tpd = new ThreadProgressDialog())
 		    {
@@ -163,11 +189,11 @@ namespace TELTATRO.CloudWpfKit
 		    }
 		}
 
-		CloudPermissonStatus CheckPermissions(IWin32Window window, long? projectID, string claimType, bool checkProjectStatus = true)
+		CloudPermissionStatus CheckPermissions(IWin32Window window, long? projectID, string claimType, bool checkProjectStatus = true)
 		{
 			if (!IsLoggedIn)
 				if (!Login(window))
-					return CloudPermissonStatus.AuthorizationDenied;
+					return CloudPermissionStatus.AuthorizationDenied;
 
 			var licensePermissions = new UserPermissions();
 			var projectPermissions = new UserPermissions();
@@ -251,43 +277,43 @@ namespace TELTATRO.CloudWpfKit
 				// Expiry is checked before the dialog result, so an expired licence is reported
 				// even if the progress job ended abnormally.
 				if (expired)
-					return CloudPermissonStatus.ExpiredLicense;
+					return CloudPermissionStatus.ExpiredLicense;
 
 				if (result != DialogResult.OK)
-					return CloudPermissonStatus.AuthorizationDenied;
+					return CloudPermissionStatus.AuthorizationDenied;
 			}
 
 			// A null project after the lookup means the ID did not resolve to a dashboard. The
 			// result is NewProject unless the user list loaded and does not include this user.
 			if (mModel.SelectedProject == null) {
 				if (projectUsers != null && projectUsers.FirstOrDefault(u=>u.UserId == mModel.User.Id) == null) {
-					return CloudPermissonStatus.ProjectUniqueNotAssigned;
+					return CloudPermissionStatus.ProjectUniqueNotAssigned;
 				} else {
-					return CloudPermissonStatus.NewProject;
+					return CloudPermissionStatus.NewProject;
 				}
 			}
 
 			if (checkProjectStatus)
 			{
 				if (mModel.SelectedProject.Status == ProjectStatus.Archived)
-					return CloudPermissonStatus.ArchivedProject;
+					return CloudPermissionStatus.ArchivedProject;
 				else if (mModel.SelectedProject.Status == ProjectStatus.Inactive)
-					return CloudPermissonStatus.DeletedProject;
+					return CloudPermissionStatus.DeletedProject;
 			}
   
 			// The user must appear in the project's own user list before any claim is checked.
 			// Holding a licence-level claim is not enough without membership.
 			if(mModel.User != null)
 				if (mModel.SelectedProject == null || mModel.SelectedProject.ProjectUsers.FirstOrDefault(u=>u.UserId == mModel.User.Id) == null)
-					return CloudPermissonStatus.ProjectUniqueNotAssigned;
+					return CloudPermissionStatus.ProjectUniqueNotAssigned;
 
 			bool licenseContainsPerm = licensePermissions.ContainsPermission(claimType);
 			bool projectContainsPerm = projectPermissions.ContainsPermission(claimType);
 			// A claim granted through either the licence or the project is sufficient.
 			if (licenseContainsPerm || projectContainsPerm)			
-				return CloudPermissonStatus.Ok;
+				return CloudPermissionStatus.Ok;
 
-			return CloudPermissonStatus.ProjectPermissionNotAssigned;
+			return CloudPermissionStatus.ProjectPermissionNotAssigned;
 		}
 
 		public async Task LookupProject(int projectId)
@@ -378,22 +404,10 @@ namespace TELTATRO.CloudWpfKit
 
 		public async Task<bool> GetProjectIsDualBound(int projectId)
 		{
-			List<TELTATRO.CloudKit.Models.Project.ProjectTreeModel> projectTree = await mClient.GetProjectTree (projectId);
+			var project = await TryGetSourceControlProjectAsync (projectId);
 
-			// Only the first project file ending in flprj is inspected. It is written to a
-			// temporary file because the project loads from a URL.
-			var cfg = projectTree.Where(item=>item.Name.EndsWith("flprj")).FirstOrDefault();
-
-			if (cfg != null)
+			if (project != null)
 			{
-				var projectStream = await mClient.GetProjectPathContent (projectId, cfg.Name);
-
-				var project = new CatapultProject ();
-
-				var temporaryUrl = Url.GenerateTemporary ("flprj");
-				FileSystem.Shared.WriteToDisk (projectStream, temporaryUrl);
-				project.Load (temporaryUrl);
-
 				// A project counts as dual bound only when it is bound to a provider other than
 				// git or central.
 				return project.SourceControlBound
@@ -402,6 +416,41 @@ namespace TELTATRO.CloudWpfKit
 			}
 
 			return false;
+		}
+
+		/// <summary>
+		/// The project file of the online project, or null when it has none.
+		/// </summary>
+		public async Task<ISourceControlProject> TryGetSourceControlProjectAsync(int projectId)
+		{
+			List<TELTATRO.CloudApiKit.Models.Project.ProjectTreeModel> projectTree = await mClient.GetProjectTree (projectId);
+
+			// Only the first project file ending in flprj is inspected. It is written to a
+			// temporary file because the project loads from a URL.
+			var cfg = projectTree?.Where(item=>item.Name.EndsWith("flprj")).FirstOrDefault();
+
+			if (cfg == null)
+				return null;
+
+			var projectStream = await mClient.GetProjectPathContent (projectId, cfg.Name);
+
+			var project = new CatapultProject ();
+
+			var temporaryUrl = Url.GenerateTemporary ("flprj");
+			FileSystem.Shared.WriteToDisk (projectStream, temporaryUrl);
+			project.Load (temporaryUrl);
+			return project;
+		}
+
+		public async Task<CommitResponseModel> GetCommitAsync (int projectId, string commitId)
+		{
+			return await mClient.GetCommit (projectId, commitId);
+		}
+
+		public async Task SetProjectInfoAsync (ISourceControlProject project)
+		{
+			if (project?.ContentCentralId != null)
+				await LookupProject ((int)project.ContentCentralId);
 		}
 
 		async Task GetUserPermissions(string userId)
@@ -436,7 +485,7 @@ namespace TELTATRO.CloudWpfKit
 			return await mClient.GetUserPermissionsForProject (mModel.User.Id, projectID);
 		}
 
-		public async Task InitRemoteIfBoundAndMissing (IResponder responder, DraneMexModel model)
+		public async Task InitRemoteIfBoundAndMissingAsync (long? projectID)
 		{
 			var prov = Application.Shared.PrimaryMdiEditor.SourceControlProvider;
 			if (prov != null && prov.IsGit && IsLoggedIn)
@@ -463,7 +512,7 @@ namespace TELTATRO.CloudWpfKit
 			}
 		}
 
-		public async Task<IDistributedProvider> InitDatabaseAndAssignWorkdir (IResponder responder, DraneMexModel model, long id, IUrl workdir)
+		public async Task<IDistributedProvider> InitDatabaseAndAssignWorkdirAsync (IResponder responder, long id, IUrl workdir)
 		{
 			var gitProject = await mClient.GetGitProject ((int)id);
 
@@ -560,63 +609,9 @@ namespace TELTATRO.CloudWpfKit
 
 		public BindProjectStatus BindProject (IResponder responder, CatapultProject project, DraneMexModel cloudModel, IWin32Window ownerWindow)
 		{
-			var status = new BindProjectStatus ();
-			ConcurrentDictionary<int, List<ProjectSimplifiedModel>> projectCache = new ConcurrentDictionary<int, List<ProjectSimplifiedModel>> ();
-			ConcurrentDictionary<int, List<PermissionModel>> licensePermissionCache = new ConcurrentDictionary<int, List<PermissionModel>>();
-			List<LicenseSimpleModel> licenses = null;	
-			using (var tpd = new ThreadProgressDialog ())
-			{
-				tpd.InitLocalizedStrings ();
-				tpd.Text = "Downloading MadCap Central Data...";
-				tpd.BackgroundJob += (arg, sender) =>
-				{
-					var t = GetUserLicenses (false);
-					t.Wait ();
-
-					licenses = t.Result;
-
-					// Permissions and projects are prefetched for every activated licence so the
-					// bind window can switch licences without further server calls.
-					foreach (var lic in licenses)
-					{
-						var t3 = GetUserPermissionsForLicense(lic.Id);
-						t3.Wait();
-						var licPerm = t3.Result;
-
-						if(licPerm != null)
-							licensePermissionCache.TryAdd (lic.Id, licPerm);
-
-						var t2 = GetProjectsSimplified (lic.Id);
-						t2.Wait ();
-						var projects = t2.Result;
-
-						if (projects != null)
-							projectCache.TryAdd (lic.Id, projects);
-							
-					}
-				};
-
-				if (tpd.Run (ownerWindow) != DialogResult.OK)
-					return status;
-			}
-
-			var existingSourceControl = project?.SourceControlProvider;
-
-			var createProjectModel = new BindProjectModel
-			{
-				AllowCreateNewProject = (project != null),
-				BindType = (project != null) ? BindProjectType.BindExisting : BindProjectType.CloneFromServer,
-				ProjectName = (project != null) ? project.SourceUrl.GetFileName () : "New Project",
-				ProjectDescription = string.Empty,
-				ProjectCache = projectCache,
-				LicensePermissionCache = licensePermissionCache
-			};
-
-			if (licenses != null)
-			{
-				licenses = licenses.OrderBy (l => l.KeyLabel).ToList ();
-				createProjectModel.UserLicenses = new ObservableCollection<LicenseSimpleModel> (licenses);
-			}
+			var createProjectModel = GetBindProjectModel (ownerWindow, project);
+			if (createProjectModel == null)
+				return new BindProjectStatus ();
 
 			var bindWindow = new BindProjectWindow()
 			{
@@ -626,7 +621,100 @@ namespace TELTATRO.CloudWpfKit
 			bindWindow.Owner = System.Windows.Application.Current.MainWindow;
 			var result = bindWindow.ShowDialog ();
 			if (result == null || result == false)
-				return status;
+				return new BindProjectStatus ();
+
+			return BindProject (responder, project, createProjectModel);
+		}
+
+		/// <summary>
+		/// Downloads the licences, with each licence's projects and permissions, for the bind
+		/// dialog. Null when the download fails or is cancelled.
+		/// </summary>
+		public BindProjectModel GetBindProjectModel (IWin32Window ownerWindow, ISourceControlProject project)
+		{
+			BindProjectModel createProjectModel = null;
+			using (var tpd = new ThreadProgressDialog ())
+			{
+				tpd.InitLocalizedStrings ();
+				tpd.Text = "Downloading MadCap Central Data...";
+				tpd.BackgroundJob += (arg, sender) =>
+				{
+					createProjectModel = DownloadBindProjectModel (project);
+				};
+
+				if (tpd.Run (ownerWindow) != DialogResult.OK)
+					return null;
+			}
+
+			return createProjectModel;
+		}
+
+		public Task<BindProjectModel> GetBindProjectModelAsync (ISourceControlProject project)
+		{
+			return Task.Run (() => DownloadBindProjectModel (project));
+		}
+
+		BindProjectModel DownloadBindProjectModel (ISourceControlProject project)
+		{
+			ConcurrentDictionary<int, List<ProjectSimplifiedModel>> projectCache = new ConcurrentDictionary<int, List<ProjectSimplifiedModel>> ();
+			ConcurrentDictionary<int, List<PermissionModel>> licensePermissionCache = new ConcurrentDictionary<int, List<PermissionModel>>();
+			List<LicenseSimpleModel> licenses = null;	
+			var t = GetUserLicenses (false);
+			t.Wait ();
+
+			licenses = t.Result;
+
+			// Permissions and projects are prefetched for every activated licence so the
+			// bind window can switch licences without further server calls.
+			foreach (var lic in licenses)
+			{
+				var t3 = GetUserPermissionsForLicense(lic.Id);
+				t3.Wait();
+				var licPerm = t3.Result;
+
+				if(licPerm != null)
+					licensePermissionCache.TryAdd (lic.Id, licPerm);
+
+				var t2 = GetProjectsSimplified (lic.Id);
+				t2.Wait ();
+				var projects = t2.Result;
+
+				if (projects != null)
+					projectCache.TryAdd (lic.Id, projects);
+					
+			}
+
+			var createProjectModel = new BindProjectModel
+			{
+				AllowCreateNewProject = (project != null),
+				BindType = (project != null) ? BindProjectType.BindExisting : BindProjectType.CloneFromServer,
+				ProjectName = (project != null) ? project.SourceUrl.GetFileName () : "New Project",
+				ProjectDescription = string.Empty,
+				ProjectCache = projectCache,
+				LicensePermissionCache = licensePermissionCache,
+				FirstCommitId = (project?.SourceControlProvider as IDistributedProvider)?.FirstCommitId,
+				SourceControlProviderType = project?.SourceControlProviderType,
+				SourceControlDatabase = project?.SourceControlDatabase,
+				SourceControlDatabaseRoot = project?.SourceControlDatabaseRoot
+			};
+
+			if (licenses != null)
+			{
+				licenses = licenses.OrderBy (l => l.KeyLabel).ToList ();
+				createProjectModel.UserLicenses = new ObservableCollection<LicenseSimpleModel> (licenses);
+			}
+
+			return createProjectModel;
+		}
+
+		/// <summary>
+		/// Binds the project as the dialog's model says, after checking the chosen licence's storage.
+		/// </summary>
+		public BindProjectStatus BindProject (IResponder responder, ISourceControlProject sourceControlProject, BindProjectModel createProjectModel)
+		{
+			var status = new BindProjectStatus ();
+			var project = sourceControlProject as CatapultProject;
+			var existingSourceControl = project?.SourceControlProvider;
 
 			// Binding an existing project needs a local project. With none open, the bind ends
 			// unbound.
@@ -982,8 +1070,10 @@ namespace TELTATRO.CloudWpfKit
 			mModel.SelectedLicense = null;
 		}
 
-		internal async void BindRepotoProject(CatapultMdiEditor editor, CatapultProject project)
+		internal async Task BindRepoToProjectAsync(CatapultMdiEditor editor, ISourceControlProject sourceControlProject)
 		{
+			var project = (CatapultProject)sourceControlProject;
+
 			// Idle events and scans are paused for the whole bind and always restored in finally,
 			// even when a step throws.
 			editor.DisableIdleEvents++;
@@ -1389,7 +1479,7 @@ namespace TELTATRO.CloudWpfKit
 						// out and the client is rebuilt for that server before logging in.
 						if (!HostPath.Equals(loginProvider.ServerUrl))
 						{
-							Logout();
+							LogoutAsync();
 							var server = DraneMexModel.Servers.FirstOrDefault(s => s.ApiPath == loginProvider.ServerUrl.ToString());
 							Initialize(server);
 						}

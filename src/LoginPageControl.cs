@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using TELTATRO.CloudKit;
 using TELTATRO.CoreKit;
 using TELTATRO.WpfKit;
+using TELTATRO.CloudApiKit.ViewModels;
 
 namespace TELTATRO.CloudWpfKit {
   /// <summary>Interaction logic for LoginPageControl.xaml</summary>

@@ -5,6 +5,8 @@ using TELTATRO.CoreKit;
 using TELTATRO.CloudWpfKit;
 using TELTATRO.CloudWpfKit.Model;
 
+namespace TELTATRO.CloudWpfKit;
+
 /// <summary>
 /// Bridges the console interface to a progress view model; most status and overall-progress calls
 /// are accepted and ignored.
@@ -87,14 +89,30 @@ public class ProgressConsole : ResponderController, IConsole
 	/// </summary>
 	public override void SetProgress( int v, int max )
 	{
-		ProgressViewModel.PrimaryMaximum = max;
-		ProgressViewModel.PrimaryValue = v;
+		if (ProgressViewModel != null)
+		{
+			ProgressViewModel.PrimaryMaximum = max;
+			ProgressViewModel.PrimaryValue = v;
+		}
+		if (Progress != null)
+		{
+			Progress.PrimaryMaximum = max;
+			Progress.PrimaryValue = v;
+		}
 	}
 
 	public override void SetProgress2( int v, int max )
 	{
-		ProgressViewModel.SecondaryMaximum = max;
-		ProgressViewModel.SecondaryValue = v;
+		if (ProgressViewModel != null)
+		{
+			ProgressViewModel.SecondaryMaximum = max;
+			ProgressViewModel.SecondaryValue = v;
+		}
+		if (Progress != null)
+		{
+			Progress.SecondaryMaximum = max;
+			Progress.SecondaryValue = v;
+		}
 	}
 
 	/// <summary>
@@ -103,11 +121,15 @@ public class ProgressConsole : ResponderController, IConsole
 	void IConsole.IncProgress( int d )
 	{
 		base.IncProgress(d);
+		if (Progress != null)
+			Progress.PrimaryValue += d;
 	}
 
 	void IConsole.IncProgress2( int d )
 	{
 		base.IncProgress2(d);
+		if (Progress != null)
+			Progress.SecondaryValue += d;
 	}
 
 	public void SetProgressOverall( int v, int max )

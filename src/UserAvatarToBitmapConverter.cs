@@ -4,7 +4,7 @@ using System.IO;
 using System.Net;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
-using TELTATRO.CloudKit.Models.Identity;
+using TELTATRO.CloudApiKit.Models.Identity;
 using TELTATRO.CoreKit;
 
 namespace TELTATRO.CloudWpfKit

@@ -10,9 +10,9 @@ using System.Windows.Controls;
 using TELTATRO.AppKit;
 using TELTATRO.CloudKit;
 using TELTATRO.CloudKit.Domain;
-using TELTATRO.CloudKit.Models.License;
-using TELTATRO.CloudKit.Models.Permissions;
-using TELTATRO.CloudKit.Models.Project;
+using TELTATRO.CloudApiKit.Models.License;
+using TELTATRO.CloudApiKit.Models.Permissions;
+using TELTATRO.CloudApiKit.Models.Project;
 using TELTATRO.CoreKit;
 using TELTATRO.WpfKit;
 using Application = TELTATRO.AppKit.Application;
@@ -275,7 +275,7 @@ namespace TELTATRO.CloudWpfKit
                         new StringList(ImportProjectModel.ImportFolders.ToArray()));
                 });
 
-                var importTask = CloudController.ImportProject(Application.Shared.PrimaryEditor, ImportProjectModel.DraneMexModel, importPath, null, null);
+                var importTask = CloudController.ImportProject(Application.Shared.PrimaryEditor, ImportProjectModel.DraneMexModel, importPath);
                 // Blocking is acceptable here because this runs on the BackgroundWorker thread,
                 // not the UI thread.
                 importTask.Wait();

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using TELTATRO.CloudKit;
-using TELTATRO.CloudKit.Models.License;
+using TELTATRO.CloudApiKit.Models.License;
 
 namespace TELTATRO.CloudWpfKit
 {

@@ -1,5 +1,4 @@
 using System.Windows;
-using TELTATRO.CloudWpfKit.ModelValidators;
 using TELTATRO.CloudWpfKit.ViewModels;
 
 namespace TELTATRO.CloudWpfKit.Dialogs

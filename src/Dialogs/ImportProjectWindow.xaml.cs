@@ -13,11 +13,11 @@ namespace TELTATRO.CloudWpfKit.Dialogs
   /// </summary>
   public partial class ImportProjectWindow : WpfDialog
   {
-    public ImportProjectModel ImportProjectViewModel { get; private set; }
+    public Model.ImportProjectModel ImportProjectViewModel { get; private set; }
     public DraneMexModel Model { get; private set; }
     public IDraneMexProvider CloudController { get; set; }
 
-    public ImportProjectWindow(DraneMexModel model, ImportProjectModel importProjectViewModel)
+    public ImportProjectWindow(DraneMexModel model, Model.ImportProjectModel importProjectViewModel)
     {
       Model = model;
       ImportProjectViewModel = importProjectViewModel;

@@ -1,10 +1,8 @@
-using SM;
 using System;
 using System.Text.RegularExpressions;
 using System.Windows;
 using TELTATRO.AppKit;
 using TELTATRO.CloudKit;
-using TELTATRO.CloudKit.Models;
 using TELTATRO.WpfKit;
 using TELTATRO.WpfKit.Interface;
 using TELTATRO.CloudApiKit.Interfaces;
@@ -19,7 +17,6 @@ using TELTATRO.CloudApiKit.ViewModels;
 using TELTATRO.CloudApiKit.Domain;
 using System.Collections.Generic;
 using TELTATRO.CloudApiKit.Models.Permissions;
-using TELTATRO.CommonInterfacesKit.SourceControl;
 
 namespace TELTATRO.CloudWpfKit.ViewModels
 {

@@ -12,9 +12,7 @@ using TELTATRO.CloudApiKit.Helpers;
 using TELTATRO.CloudApiKit.Interfaces;
 using TELTATRO.CloudApiKit.ViewModels;
 using TELTATRO.CloudKit;
-using TELTATRO.CloudKit.Models;
 using TELTATRO.CloudWpfKit.Dialogs;
-using TELTATRO.CommonInterfacesKit.SourceControl;
 using TELTATRO.CoreKit;
 using TELTATRO.CoreKit.Interfaces;
 using TELTATRO.RibbonKit;
@@ -295,7 +293,7 @@ namespace TELTATRO.CloudWpfKit.ViewModels
 			}
 
 			var sev = this.controller as DraneMexController;
-			var dialog = this.dialogService.GetDialog<ImportProjectWindow>();
+			var dialog = this.dialogService.GetDialog<Dialogs.ImportProjectWindow>();
 			dialog.CloudController = sev;
 			dialog.Owner = System.Windows.Application.Current.MainWindow;
 			this.dialogService.ShowWpfDialog(dialog);
@@ -406,7 +404,7 @@ namespace TELTATRO.CloudWpfKit.ViewModels
 				var model = await mc.GetBindProjectModelAsync(currentProject);
 				if (model != null)
 				{
-					var dialog = this.dialogService.GetDialog<BindProjectWindow>();
+					var dialog = this.dialogService.GetDialog<Dialogs.BindProjectWindow>();
 					dialog.BindProjectWindowViewModel.BindModel = model;
 
 					var result = this.dialogService.ShowWpfDialog(dialog).Success;

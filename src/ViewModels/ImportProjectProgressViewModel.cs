@@ -1,4 +1,3 @@
-using TELTATRO.CloudApiKit.Constants;
 using TELTATRO.CloudKit;
 using TELTATRO.CloudWpfKit.Model;
 using TELTATRO.CoreKit;
@@ -11,7 +10,6 @@ using TELTATRO.WpfKit;
 using TELTATRO.AppKit;
 using System.Windows.Threading;
 using TELTATRO.CloudApiKit.Models;
-using TELTATRO.CloudKit.Models;
 using TELTATRO.CloudApiKit.Helpers;
 using TELTATRO.CoreKit.Interfaces;
 using TELTATRO.CloudApiKit.Models.Project;

@@ -3,7 +3,7 @@ using TELTATRO.CloudApiKit.Models;
 using TELTATRO.CloudApiKit.Models.Identity;
 using TELTATRO.CloudApiKit.Models.License;
 using TELTATRO.CloudApiKit.Models.Project;
-using TELTATRO.CloudApiKit.Services;
+using TELTATRO.CloudApiKit.Interfaces;
 using TELTATRO.CloudApiKit.ViewModels;
 using TELTATRO.CloudKit;
 using TELTATRO.CoreKit;
@@ -425,7 +425,7 @@ namespace TELTATRO.CloudWpfKit.ViewModels
 
             if (SelectedProject != null)
             {
-                isDualBound = await DraneMexController.GetProjectIsDualBoundAsync(SelectedProject.Id);
+                isDualBound = await DraneMexController.GetProjectIsDualBound(SelectedProject.Id);
             }
 
             // Reads IsPermissionLacking before it is recomputed below, so this uses the value from

@@ -128,8 +128,15 @@ namespace TELTATRO.AppKit
 		public bool Visible { get; set; } = true;
 	}
 
-	public class Command
+	/// <summary>A command of the host's ribbon and menus; a WPF button sends it to the responder in its CommandParameter.</summary>
+	public class Command : System.Windows.Input.ICommand
 	{
+		event EventHandler System.Windows.Input.ICommand.CanExecuteChanged { add { } remove { } }
+
+		bool System.Windows.Input.ICommand.CanExecute(object parameter) => true;
+
+		void System.Windows.Input.ICommand.Execute(object parameter) => _ = CommandRouter.InvokeAsync(parameter as IResponder, this);
+
 		public virtual string MenuTitle => GetType().Name;
 		public virtual string ToolTipText => MenuTitle;
 		public virtual ToolStripItemDisplayStyle DisplayStyle => ToolStripItemDisplayStyle.ImageAndText;

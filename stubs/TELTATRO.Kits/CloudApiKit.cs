@@ -57,7 +57,7 @@ namespace TELTATRO.CloudApiKit.Interfaces
 	public interface IDraneMexProvider
 	{
 		bool IsLoggedIn { get; }
-		void ShowLoginDialog();
+		Task ShowLoginDialog();
 		Task LogoutAsync();
 		CloudPermissionStatus CanPullFromRemote(IWin32Window window, long? projectID = null);
 		CloudPermissionStatus CanPushToRemote(IWin32Window window, long? projectID = null);

@@ -5,7 +5,7 @@ using TELTATRO.CoreKit;
 
 namespace TELTATRO.WpfKit
 {
-	public class PaneView : UserControl, IResponder
+	public class PaneView : UserControl, IPaneView
 	{
 		public string HelpSystemCSHID { get; set; }
 
