@@ -94,6 +94,9 @@ namespace TELTATRO.CloudWpfKit.ViewModels
             set
             {
                 SetProperty(ref bindModel, value, "BindModel");
+                // The OK button follows the name and the licence as they are edited.
+                bindModel.PropertyChanged += (s, e) => ValidateEntries();
+                ValidateEntries();
             } 
         }
 

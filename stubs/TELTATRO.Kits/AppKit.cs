@@ -260,16 +260,11 @@ namespace TELTATRO.AppKit
 		public ExecContext ExecContext { get; set; } = new ExecContext(null);
 	}
 
-	public class ResponderController : Controller, IResponder
+	public class ResponderController : Controller
 	{
-		readonly IResponder next;
+		public ResponderController(IResponder next) { Next = next; }
 
-		public ResponderController(IResponder next) { this.next = next; }
-
-		public IResponder GetFirstResponder() => this;
-		public IResponder GetNextResponder() => next;
-		public bool OnCommand(CommandContext cc) => false;
-		public void UpdateUI() { }
+		public IResponder Next { get; }
 
 		public virtual void SetProgress(int v, int max) => ExecContext?.IConsole?.SetProgress(v, max);
 		public virtual void SetProgress2(int v, int max) => ExecContext?.IConsole?.SetProgress2(v, max);
