@@ -1033,7 +1033,14 @@ namespace TELTATRO.CloudWpfKit
 
 			var user = await GetCurrentUser();
 			if (user != null)
+			{
 				await GetUserPermissions (user.Id);
+
+				// Until a project's licence is looked up, the panes work on the first active
+				// licence, so binding and importing have a licence to check.
+				if (mModel.SelectedLicense == null)
+					mModel.SelectedLicense = (await GetUserLicenses (false))?.OrderBy (l => l.KeyLabel).FirstOrDefault ();
+			}
 		}
 		
 		public async Task<UserModel> GetCurrentUser()

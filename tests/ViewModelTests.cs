@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using TELTATRO.AppKit;
+using TELTATRO.CloudApiKit.Domain;
+using TELTATRO.CloudApiKit.Helpers;
+using TELTATRO.CloudApiKit.Models;
+using TELTATRO.CloudApiKit.Models.Identity;
+using TELTATRO.CloudApiKit.Models.Project;
+using TELTATRO.CloudKit;
+using TELTATRO.CloudKit.Domain.Projects;
+using TELTATRO.CloudWpfKit.Controls.TitleBarAccount;
+using TELTATRO.CloudWpfKit.Model;
+using TELTATRO.CloudWpfKit.ViewModels;
+using TELTATRO.CoreKit;
+using Xunit;
+
+namespace TELTATRO.CloudWpfKit.Tests
+{
+	public class ViewModelTests : CloudTest
+	{
+		CloudPaneViewModel NewPane()
+		{
+			return new CloudPaneViewModel(Model, TorbeTraContainer.Shared.Resolve<TELTATRO.CloudApiKit.Interfaces.IDraneMexClient>(),
+				new CloudPaneProjectViewModel(Model), new CloudPaneWebBrowserViewModel(), Ribbon, Controller, Dialogs, Processes, null);
+		}
+
+		static bool Enabled(IResponderAsync pane, Command command)
+		{
+			var cc = new CommandContext(command, true);
+			return (pane.OnUpdateCommand(cc) || pane.OnCommand(cc)) && cc.Enabled;
+		}
+
+		[Fact]
+		public async Task Pane_login_takes_the_session_the_login_dialog_hands_back()
+		{
+			NewUser();
+			var client = new DraneMexClient(DraneMexConstants.StoreFolder, null);
+			await client.Login(UserName, "secret");
+			Dialogs.LoginResult = new CloudLoginResult { ApiUrl = DraneMexConstants.StoreFolder, AuthSession = new CloudAuthSession { AccessToken = client.RefreshTokenHandler.SessionToken.AccessToken } };
+
+			NewPane().OnCommand(new CommandContext(new CloudLoginCommand(), false));
+
+			WaitFor(() => Model.User != null);
+			Assert.Equal(UserName, Model.User.UserName);
+		}
+
+		[Fact]
+		public async Task Pane_refresh_reaches_the_controller()
+		{
+			await LogInNewUser();
+			var id = NewOnlineProject();
+			await Controller.LookupProject(id);
+			Store.Update(s => s.Projects.Single(p => p.Id == id).Status = ProjectStatus.Archived);
+			var pane = NewPane();
+
+			Assert.True(Enabled(pane, new ViewRefreshCommand()));
+			pane.OnCommand(new CommandContext(new ViewRefreshCommand(), false));
+
+			Assert.Equal(ProjectStatus.Archived, Model.ProjectDashboard.Status);
+			Assert.False(pane.IsRefreshingData);
+		}
+
+		[Fact]
+		public async Task Pane_opens_the_portal_through_the_process_service()
+		{
+			await LogInNewUser();
+
+			NewPane().OnCommand(new CommandContext(new CloudOpenPortalCommand(), false));
+
+			Assert.Equal(Model.SelectedServerSubdomain.Portal, Processes.Started.Single());
+		}
+
+		[Fact]
+		public async Task Bind_and_push_follow_the_user_the_open_project_and_the_dashboard()
+		{
+			var pane = NewPane();
+			var project = OpenLocalProject("Notes");
+			Assert.False(Enabled(pane, new CloudBindProjectCommand()));
+
+			await LogInNewUser();
+			Assert.True(Enabled(pane, new CloudBindProjectCommand()));
+			Assert.False(Enabled(pane, new CloudPushProjectCommand()));
+
+			var id = NewOnlineProject();
+			project.ContentCentralId = id;
+			await Controller.LookupProject(id);
+			Assert.False(Enabled(pane, new CloudBindProjectCommand()));
+			Assert.True(Enabled(pane, new CloudPushProjectCommand()));
+		}
+
+		[Fact]
+		public void Title_bar_follows_the_user_and_toggles_its_popup()
+		{
+			var titleBar = new TitleBarLoginControlViewModel(Model, Controller);
+			Assert.False(titleBar.IsLoggedIn);
+			Assert.Equal(titleBar.LoginToolTipText, titleBar.ToolTipText);
+
+			Model.User = new UserModel { UserName = "ada" };
+			Assert.True(titleBar.IsLoggedIn);
+			Assert.Equal(titleBar.LoggedInToolTipText, titleBar.ToolTipText);
+
+			titleBar.LoginCommand.Execute(null);
+			Assert.True(titleBar.IsPopUpOpen);
+			titleBar.LoginCommand.Execute(null);
+			Assert.False(titleBar.IsPopUpOpen);
+		}
+
+		[Fact]
+		public void Login_dialog_takes_the_first_session_and_closes()
+		{
+			var dialog = new CentralLoginDialogViewModel(Model);
+			var closed = new List<bool?>();
+			dialog.RequestWindowClose += (s, result) => closed.Add(result);
+
+			dialog.SetAuthSession("https://portal.example/login", new CloudAuthSession { Host = "acme.online.example", AccessToken = "token" });
+			dialog.SetAuthSession("https://portal.example/login", new CloudAuthSession { Host = "other.online.example" });
+
+			Assert.Equal("https://acme.online.example/", dialog.LoginResult.ApiUrl);
+			Assert.Equal("token", dialog.LoginResult.AuthSession.AccessToken);
+			Assert.Equal("acme", Model.SelectedServerSubdomain.Subdomain);
+			Assert.Equal(new bool?[] { true }, closed);
+		}
+
+		[Fact]
+		public async Task Import_selection_loads_sorted_projects_and_checks_permissions()
+		{
+			NewUser();
+			var download = Store.AddClaim("Projects", ClaimType.DownloadProject.ToString());
+			Store.Grant(UserId, download, LicenseId, null);
+			var prefix = Unique("Import");
+			foreach (var name in new[] { " Project 10", " Project 2" })
+				Store.AddProject(prefix + name, LicenseId, ProjectStatus.Active, UserId);
+			var withClaim = LicenseId;
+			LicenseId = Store.AddLicense(Unique("Key"), 1000);
+			Store.AddSeat(LicenseId, UserId, true, "Author");
+			NewOnlineProject();
+			await LogIn();
+			var select = new ImportProjectSelectViewModel(Model, Ribbon, Controller) { SelectedFolder = Root };
+
+			select.SelectedLicense = (await Controller.GetUserLicenses()).Single(l => l.Id == withClaim);
+			WaitFor(() => select.IsImportReady);
+			Assert.EndsWith("Project 2", select.UserProjects[0].Name);
+			Assert.EndsWith("Project 10", select.UserProjects[1].Name);
+			Assert.False(select.IsDualBound);
+			Assert.False(select.IsPermissionLacking);
+
+			select.SelectedLicense = (await Controller.GetUserLicenses()).Single(l => l.Id == LicenseId);
+			WaitFor(() => select.IsPermissionLacking);
+			Assert.False(select.IsImportReady);
+		}
+
+		[Fact]
+		public void Import_open_opens_the_chosen_project_and_closes()
+		{
+			var file = Path.Combine(Root, Unique("found") + ".flprj");
+			File.WriteAllText(file, "<CatapultProject />");
+			var open = new ImportProjectOpenViewModel();
+			var closed = false;
+			open.RequestWindowClose += (s, result) => closed = true;
+
+			open.Initialize(new[] { file });
+			open.OpenButtonCommand.Execute(null);
+
+			Assert.Equal(file, Editor.Project.SourceUrl.ToFileSystemPath());
+			Assert.True(closed);
+		}
+
+		[Fact]
+		public void Bind_dialog_enables_OK_for_a_name_and_a_licence()
+		{
+			var bind = new BindProjectWindowViewModel(Model, Controller, null);
+			var model = new BindProjectModel { ProjectName = "Guide" };
+
+			bind.BindModel = model;
+			Assert.False(bind.IsInputValid);
+			model.SelectedLicense = new TELTATRO.CloudApiKit.Models.License.LicenseSimpleModel { Id = 1 };
+			Assert.True(bind.IsInputValid);
+			model.ProjectName = "";
+			Assert.False(bind.IsInputValid);
+		}
+
+		[Fact]
+		public void Project_sorter_orders_numbers_by_value_and_nulls_last()
+		{
+			var projects = new List<ProjectSimplifiedWithTeamAndUserModel>
+			{
+				new ProjectSimplifiedWithTeamAndUserModel { Name = "Project 10" }, null, new ProjectSimplifiedWithTeamAndUserModel { Name = "Project 2" },
+			};
+
+			projects.Sort(new ProjectSorter());
+
+			Assert.Equal(new[] { "Project 2", "Project 10", null }, projects.Select(p => p?.Name));
+		}
+
+		[Fact]
+		public void Progress_console_reports_to_either_progress_model()
+		{
+			var current = new ProgressConsole { ProgressViewModel = new ProgressViewModel(), Progress = new ProgressModel() };
+			var legacy = new ProgressConsole { Progress = new ProgressModel() };
+
+			((IConsole)current).Log(null, "  Cloning...\n");
+			legacy.SetProgress(3, 10);
+			((IConsole)legacy).IncProgress(2);
+
+			Assert.Equal("Cloning...", current.ProgressViewModel.Log.Single());
+			Assert.Equal("Cloning...", current.Progress.Log.Single());
+			Assert.Equal(10, legacy.Progress.PrimaryMaximum);
+			Assert.Equal(5, legacy.Progress.PrimaryValue);
+		}
+	}
+}
