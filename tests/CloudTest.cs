@@ -16,6 +16,7 @@ using TELTATRO.CloudKit;
 using TELTATRO.CloudKit.Domain.Projects;
 using TELTATRO.CoreKit;
 using TELTATRO.CoreKit.Interfaces;
+using TELTATRO.Kits;
 using TELTATRO.RibbonKit;
 using Xunit;
 
@@ -91,9 +92,11 @@ namespace TELTATRO.CloudWpfKit.Tests
 		}
 
 		/// <summary>Writes a project file with a topic and a target, and opens it in the editor.</summary>
-		protected CatapultProject OpenLocalProject(string name, string attributes = "")
+		protected CatapultProject OpenLocalProject(string name, string attributes = "", bool gitRepository = false)
 		{
 			var folder = Path.Combine(Root, "local", Guid.NewGuid().ToString("N"));
+			if (gitRepository)
+				GitCommand.Run(Directory.CreateDirectory(folder).FullName, "init");
 			Directory.CreateDirectory(Path.Combine(folder, "Content"));
 			Directory.CreateDirectory(Path.Combine(folder, "Project", "Targets"));
 			File.WriteAllText(Path.Combine(folder, "Content", "Topic.htm"), "<html><body>Topic</body></html>");

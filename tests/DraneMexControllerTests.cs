@@ -84,6 +84,18 @@ namespace TELTATRO.CloudWpfKit.Tests
 		}
 
 		[Fact]
+		public async Task Push_gives_a_bound_git_project_its_missing_central_remote()
+		{
+			await LogInNewUser();
+			var id = NewOnlineProject();
+			var project = OpenLocalProject(Unique("Git"), $"SourceControlBound=\"true\" SourceControlProviderType=\"Git\" ContentCentralId=\"{id}\"", gitRepository: true);
+
+			await Controller.InitRemoteIfBoundAndMissingAsync(id);
+
+			Assert.Equal(RepositoryOf(id), GitCommand.Run(project.RootUrl.ToFileSystemPath(), "remote", "get-url", "central").Trim());
+		}
+
+		[Fact]
 		public async Task Bind_uploads_the_project_and_records_its_central_id()
 		{
 			await LogInNewUser();

@@ -7,7 +7,6 @@ using TELTATRO.AppKit;
 using TELTATRO.CloudApiKit.Domain;
 using TELTATRO.CloudApiKit.Helpers;
 using TELTATRO.CloudApiKit.Models;
-using TELTATRO.CloudApiKit.Models.Identity;
 using TELTATRO.CloudApiKit.Models.Project;
 using TELTATRO.CloudKit;
 using TELTATRO.CloudKit.Domain.Projects;
@@ -33,13 +32,19 @@ namespace TELTATRO.CloudWpfKit.Tests
 			return (pane.OnUpdateCommand(cc) || pane.OnCommand(cc)) && cc.Enabled;
 		}
 
-		[Fact]
-		public async Task Pane_login_takes_the_session_the_login_dialog_hands_back()
+		/// <summary>The sign-in page is not here: the session it would hand the login dialog comes from the store.</summary>
+		async Task SignInThroughTheLoginDialog()
 		{
 			NewUser();
 			var client = new DraneMexClient(DraneMexConstants.StoreFolder, null);
 			await client.Login(UserName, "secret");
 			Dialogs.LoginResult = new CloudLoginResult { ApiUrl = DraneMexConstants.StoreFolder, AuthSession = new CloudAuthSession { AccessToken = client.RefreshTokenHandler.SessionToken.AccessToken } };
+		}
+
+		[Fact]
+		public async Task Pane_login_takes_the_session_the_login_dialog_hands_back()
+		{
+			await SignInThroughTheLoginDialog();
 
 			NewPane().OnCommand(new CommandContext(new CloudLoginCommand(), false));
 
@@ -92,14 +97,16 @@ namespace TELTATRO.CloudWpfKit.Tests
 		}
 
 		[Fact]
-		public void Title_bar_follows_the_user_and_toggles_its_popup()
+		public async Task Title_bar_logs_in_through_the_controller_then_toggles_its_popup()
 		{
+			await SignInThroughTheLoginDialog();
 			var titleBar = new TitleBarLoginControlViewModel(Model, Controller);
 			Assert.False(titleBar.IsLoggedIn);
 			Assert.Equal(titleBar.LoginToolTipText, titleBar.ToolTipText);
 
-			Model.User = new UserModel { UserName = "ada" };
-			Assert.True(titleBar.IsLoggedIn);
+			titleBar.LoginCommand.Execute(null);
+			WaitFor(() => titleBar.IsLoggedIn);
+			Assert.Equal(UserName, Model.User.UserName);
 			Assert.Equal(titleBar.LoggedInToolTipText, titleBar.ToolTipText);
 
 			titleBar.LoginCommand.Execute(null);

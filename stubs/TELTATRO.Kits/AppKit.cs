@@ -114,16 +114,14 @@ namespace TELTATRO.AppKit
 
 	public class CommandContext
 	{
-		public CommandContext(Command command, bool inUpdate, object parameter = null)
+		public CommandContext(Command command, bool inUpdate)
 		{
 			Command = command;
 			InUpdate = inUpdate;
-			Parameter = parameter;
 		}
 
 		public Command Command { get; }
 		public bool InUpdate { get; }
-		public object Parameter { get; }
 		public bool Enabled { get; set; }
 		public bool Visible { get; set; } = true;
 	}
@@ -177,9 +175,9 @@ namespace TELTATRO.AppKit
 			return false;
 		}
 
-		public static async Task<bool> InvokeAsync(IResponder responder, Command command, object parameter = null)
+		public static async Task<bool> InvokeAsync(IResponder responder, Command command)
 		{
-			var cc = new CommandContext(command, false, parameter);
+			var cc = new CommandContext(command, false);
 			foreach (var r in Chain(responder))
 				if ((r is IResponderAsync a && await a.OnCommandAsync(cc)) || r.OnCommand(cc))
 					return true;
@@ -188,7 +186,7 @@ namespace TELTATRO.AppKit
 
 		public static bool TryInvoke(Editor editor, IResponder responder, Command command, object parameter)
 		{
-			var cc = new CommandContext(command, false, parameter);
+			var cc = new CommandContext(command, false);
 			if (Chain(responder).Any(r => r.OnCommand(cc)))
 				return true;
 			// The host's own commands do their work here.

@@ -111,7 +111,7 @@ namespace TELTATRO.CloudApiKit.ViewModels
 
 		public DraneMexModel()
 		{
-			ServerAddresses.Servers.AddRange(Servers.Select(s => new DraneMexServerModel { Name = s.ApiPath, Api = s.ApiPath, Portal = s.PortalPath }));
+			ServerAddresses.Servers.AddRange(Servers.Select(s => new DraneMexServerModel { Api = s.ApiPath, Portal = s.PortalPath }));
 			SelectedServer = ServerAddresses.Servers.First();
 		}
 

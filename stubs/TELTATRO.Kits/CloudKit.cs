@@ -160,7 +160,7 @@ namespace TELTATRO.CloudKit
 
 		public Task<ProjectInfoModel> GetProjectInfo(int projectId)
 		{
-			return ReadProject(projectId, (s, p) => new ProjectInfoModel { Name = p.Name, Description = p.Description, CreatedOn = p.CreatedOn, UpdatedOn = p.UpdatedOn });
+			return ReadProject(projectId, (s, p) => new ProjectInfoModel { CreatedOn = p.CreatedOn, UpdatedOn = p.UpdatedOn });
 		}
 
 		public Task<List<ProjectUserModel>> GetProjectUsers(int projectId)

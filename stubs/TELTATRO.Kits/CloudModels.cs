@@ -24,7 +24,6 @@ namespace TELTATRO.CloudApiKit.Models
 
 	public class DraneMexServerModel
 	{
-		public string Name { get; set; }
 		public string Api { get; set; }
 		public string Portal { get; set; }
 	}
@@ -147,8 +146,6 @@ namespace TELTATRO.CloudApiKit.Models.Project
 		public int Id { get; set; }
 		public string Name { get; set; }
 		public bool? UserHasAccess { get; set; }
-
-		public override string ToString() => Name;
 	}
 
 	public class ProjectSimplifiedWithTeamAndUserModel : ProjectSimplifiedModel
@@ -177,8 +174,6 @@ namespace TELTATRO.CloudApiKit.Models.Project
 
 	public class ProjectInfoModel
 	{
-		public string Name { get; set; }
-		public string Description { get; set; }
 		public DateTime CreatedOn { get; set; }
 		public DateTime UpdatedOn { get; set; }
 	}

@@ -387,7 +387,6 @@ namespace TELTATRO.CoreKit
 	{
 		public static bool ContainsIgnoreCase(this string s, string value) => s.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
 		public static bool EqualsIgnoreCase(this string s, string value) => string.Equals(s, value, StringComparison.OrdinalIgnoreCase);
-		public static Url ToUrl(this string s) => new Url(s);
 
 		/// <summary>Calls a method of the object's own type by name.</summary>
 		public static TResult ReflectInOutOnInstance<T, TResult>(this T instance, string method) => (TResult)instance.GetType().GetMethod(method).Invoke(instance, null);
