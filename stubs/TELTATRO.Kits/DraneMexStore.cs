@@ -105,11 +105,16 @@ namespace TELTATRO.CloudKit
 			}
 		}
 
-		public string AddUser(string userName, string password, string firstName = null, string lastName = null, string email = null)
+		/// <summary>Adds a user; an avatar file is copied to the store's asset folder, where the avatar address leads.</summary>
+		public string AddUser(string userName, string password, string firstName = null, string lastName = null, string email = null, string avatarFile = null)
 		{
+			var id = Guid.NewGuid().ToString("N");
+			var avatar = avatarFile == null ? null : id + Path.GetExtension(avatarFile);
+			if (avatar != null)
+				File.Copy(avatarFile, Path.Combine(Directory.CreateDirectory(Path.Combine(Folder, "asset")).FullName, avatar));
 			return Update(s =>
 			{
-				var user = new StoreUser { Id = Guid.NewGuid().ToString("N"), UserName = userName, Password = password, FirstName = firstName, LastName = lastName, Email = email };
+				var user = new StoreUser { Id = id, UserName = userName, Password = password, FirstName = firstName, LastName = lastName, Email = email, AvatarFile = avatar };
 				s.Users.Add(user);
 				return user.Id;
 			});
