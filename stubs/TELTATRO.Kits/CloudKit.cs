@@ -252,7 +252,7 @@ namespace TELTATRO.CloudKit
 
 		public Task<List<ProjectTreeModel>> GetProjectTree(int projectId)
 		{
-			return ReadProject(projectId, (s, p) => (GitCommand.Run(p.Repository ?? Folder, "ls-tree", "-r", "--name-only", "master") ?? "")
+			return ReadProject(projectId, (s, p) => (p.Repository == null ? "" : GitCommand.Run(p.Repository, "ls-tree", "-r", "--name-only", "master") ?? "")
 				.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(n => new ProjectTreeModel { Name = n }).ToList());
 		}
 
@@ -282,8 +282,6 @@ namespace TELTATRO.CloudKit
 		{
 			return ReadProject(projectId, (s, p) => new StorageInfoItemModel { Size = DraneMexStore.RepositorySize(p.Repository) });
 		}
-
-		string Folder => store.Folder;
 	}
 
 	/// <summary>The claim names a user holds, read from a permission list through the category map.</summary>
