@@ -143,6 +143,7 @@ namespace TELTATRO.CloudWpfKit.Tests
 
 			Assert.True(imported);
 			Assert.Equal("central", GitCommand.Run(destination.ToFileSystemPath(), "remote").Trim());
+			Assert.Equal(RepositoryOf(id), GitCommand.Run(destination.ToFileSystemPath(), "remote", "get-url", "central").Trim());
 			Assert.True(File.Exists(Path.Combine(destination.ToFileSystemPath(), name + ".flprj")));
 		}
 

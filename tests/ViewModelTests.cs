@@ -160,6 +160,25 @@ namespace TELTATRO.CloudWpfKit.Tests
 		}
 
 		[Fact]
+		public async Task Import_OK_follows_the_download_claim_of_the_chosen_project()
+		{
+			NewUser();
+			var prefix = Unique("Claimed");
+			var without = Store.AddProject(prefix + " 1", LicenseId, ProjectStatus.Active, UserId);
+			var with = Store.AddProject(prefix + " 2", LicenseId, ProjectStatus.Active, UserId);
+			Store.Grant(UserId, Store.AddClaim("Projects", ClaimType.DownloadProject.ToString()), null, with);
+			await LogIn();
+			var select = new ImportProjectSelectViewModel(Model, Ribbon, Controller) { SelectedFolder = Root, SelectedLicense = Model.License };
+			WaitFor(() => select.IsPermissionLacking && !select.IsValidating);
+			Assert.Equal(without, select.SelectedProject.Id);
+
+			select.SelectedProject = select.UserProjects.Single(p => p.Id == with);
+
+			WaitFor(() => select.IsImportReady);
+			Assert.False(select.IsPermissionLacking);
+		}
+
+		[Fact]
 		public void Import_open_opens_the_chosen_project_and_closes()
 		{
 			var file = Path.Combine(Root, Unique("found") + ".flprj");

@@ -428,8 +428,10 @@ namespace TELTATRO.CloudWpfKit.ViewModels
                 isDualBound = await DraneMexController.GetProjectIsDualBound(SelectedProject.Id);
             }
 
-            // Reads IsPermissionLacking before it is recomputed below, so this uses the value from
-            // the previous validation.
+            // The warning appears only with a selected project and no download grant, and not when
+            // license permissions exist while project permissions are still null.
+            IsPermissionLacking = (LicensePermissions == null || ProjectPermissions != null) && canImportProject == false && SelectedProject != null;
+
             IsImportReady = folderExists
                 && draneMexModel.User != null
                 && SelectedLicense != null
@@ -438,10 +440,6 @@ namespace TELTATRO.CloudWpfKit.ViewModels
                 && canImportProject;
 
             IsDualBound = isDualBound;
-
-            // The warning appears only with a selected project and no download grant, and not when
-            // license permissions exist while project permissions are still null.
-            IsPermissionLacking = (LicensePermissions == null || ProjectPermissions != null) && canImportProject == false && SelectedProject != null;
 
             IsValidating = false;
         }

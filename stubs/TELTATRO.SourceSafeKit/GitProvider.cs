@@ -58,9 +58,10 @@ namespace TELTATRO.SourceSafeKit
 				var remotes = new Dictionary<string, Url>();
 				foreach (var line in (GitCommand.Run(WorkingFolder.ToFileSystemPath(), "remote", "-v") ?? "").Split('\n'))
 				{
-					var parts = line.Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+					// "name<TAB>address (fetch)": the address may hold spaces.
+					var parts = line.Split(new[] { '\t' }, 2);
 					if (parts.Length > 1 && !remotes.ContainsKey(parts[0]))
-						remotes[parts[0]] = new Url(parts[1]);
+						remotes[parts[0]] = new Url(parts[1].Substring(0, parts[1].LastIndexOf(" (")));
 				}
 				return remotes;
 			}
