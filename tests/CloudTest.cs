@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using StructureMap;
 using TELTATRO.AppKit;
+using TELTATRO.AppKit.WebBrowser;
 using TELTATRO.CatapultMdiEditorKit;
 using TELTATRO.CatapultProjectKit;
 using TELTATRO.CloudApiKit;
@@ -14,6 +16,7 @@ using TELTATRO.CloudApiKit.Models;
 using TELTATRO.CloudApiKit.ViewModels;
 using TELTATRO.CloudKit;
 using TELTATRO.CloudKit.Domain.Projects;
+using TELTATRO.CloudWpfKit.Controls.TitleBarAccount;
 using TELTATRO.CoreKit;
 using TELTATRO.CoreKit.Interfaces;
 using TELTATRO.Kits;
@@ -64,6 +67,8 @@ namespace TELTATRO.CloudWpfKit.Tests
 				c.For<IDraneMexClient>().Use<DraneMexApiClient>();
 			}));
 			Controller = (DraneMexController)TorbeTraContainer.Shared.Resolve<IDraneMexProvider>();
+			// The store's one session outlives a test: each test starts logged out.
+			Controller.CleanUp();
 		}
 
 		protected static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -131,11 +136,31 @@ namespace TELTATRO.CloudWpfKit.Tests
 		public void ReportException(string message) => Messages.Add(message);
 	}
 
+	/// <summary>No WPF here: the login dialog's part is done as CentralLoginDialog does it, over the stand-in sign-in page.</summary>
 	public class FakeDialogService : IDialogService
 	{
-		public CloudLoginResult LoginResult { get; set; }
+		public string UserName, Password, PageMessage;
 		public T GetDialog<T>() => default(T);
-		public DialogResponse<CloudLoginResult> ShowLoginDialog() => new DialogResponse<CloudLoginResult>(LoginResult != null, LoginResult);
+
+		public DialogResponse<CloudLoginResult> ShowLoginDialog()
+		{
+			var dialog = new CentralLoginDialogViewModel(TorbeTraContainer.Shared.Resolve<DraneMexModel>());
+			var browser = new SignInBrowser(() => dialog.BrowserAddress);
+			var script = new WebBrowserScript();
+			script.DataReceived += async (_, e) =>
+			{
+				var data = (IDictionary<string, object>)e.Data;
+				var session = DynamicJsonHelper.Convert<CloudAuthSession>(data["auth"]);
+				var domain = new Uri("https://" + session.Host).DnsSafeHost;
+				var cookie = (await browser.ReadCookiesAsync()).Single(c => c.Name == "__Host-BearerToken" && c.Domain == domain);
+				session.AccessToken = Uri.UnescapeDataString(cookie.Value);
+				dialog.SetAuthSession(browser.Address, session);
+			};
+			browser.ObjectForScripting = script;
+			PageMessage = browser.SignIn(UserName, Password).Result;
+			return new DialogResponse<CloudLoginResult>(dialog.LoginResult != null, dialog.LoginResult);
+		}
+
 		public void ShowProgressDialog(Func<Task> task, string titleText) => Task.Run(task).Wait();
 		public DialogResponse ShowWpfDialog<T>(T dialog) => new DialogResponse(false);
 	}

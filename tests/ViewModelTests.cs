@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using TELTATRO.AppKit;
 using TELTATRO.CloudApiKit.Domain;
-using TELTATRO.CloudApiKit.Helpers;
+using TELTATRO.CloudApiKit.Interfaces;
 using TELTATRO.CloudApiKit.Models;
 using TELTATRO.CloudApiKit.Models.Project;
 using TELTATRO.CloudKit;
@@ -32,24 +32,42 @@ namespace TELTATRO.CloudWpfKit.Tests
 			return (pane.OnUpdateCommand(cc) || pane.OnCommand(cc)) && cc.Enabled;
 		}
 
-		/// <summary>The sign-in page is not here: the session it would hand the login dialog comes from the store.</summary>
-		async Task SignInThroughTheLoginDialog()
+		async Task AssertLoggedOutEverywhere()
 		{
-			NewUser();
-			var client = new DraneMexClient(DraneMexConstants.StoreFolder, null);
-			await client.Login(UserName, "secret");
-			Dialogs.LoginResult = new CloudLoginResult { ApiUrl = DraneMexConstants.StoreFolder, AuthSession = new CloudAuthSession { AccessToken = client.RefreshTokenHandler.SessionToken.AccessToken } };
+			Assert.Null(Model.User);
+			Assert.False(await Controller.Authorize());
+			Assert.False(await new DraneMexClient(Model.SelectedServerSubdomain.Api, null).Authorize());
 		}
 
 		[Fact]
-		public async Task Pane_login_takes_the_session_the_login_dialog_hands_back()
+		public async Task Pane_login_signs_in_the_controller_too_and_the_title_bar_logs_both_out()
 		{
-			await SignInThroughTheLoginDialog();
+			var lapsed = NewUser(activeSeat: false);
+			NewUser();
+			Store.AddClaim("Projects", ClaimType.DownloadProject.ToString());
+			var pane = NewPane();
+			var login = new CommandContext(new CloudLoginCommand(), false);
 
-			NewPane().OnCommand(new CommandContext(new CloudLoginCommand(), false));
+			Dialogs.UserName = UserName;
+			Dialogs.Password = "wrong";
+			pane.OnCommand(login);
+			Assert.Contains("password", Dialogs.PageMessage);
+			Dialogs.UserName = lapsed;
+			Dialogs.Password = "secret";
+			pane.OnCommand(login);
+			Assert.Contains("active license", Dialogs.PageMessage);
+			await AssertLoggedOutEverywhere();
 
-			WaitFor(() => Model.User != null);
+			Dialogs.UserName = UserName;
+			pane.OnCommand(login);
+			WaitFor(() => Model.License != null);
 			Assert.Equal(UserName, Model.User.UserName);
+			Assert.NotEmpty(Controller.PermissionsMap);
+			await TorbeTraContainer.Shared.Resolve<IDraneMexClient>().RefreshLicenseStatus();
+			Assert.Equal(LicenseActivationType.Active, Model.License.LicenseActivationStatus);
+
+			await new TitleBarLoginControlViewModel(Model, Controller).OnCommandAsync(new CommandContext(new CloudLogoutCommand(), false));
+			await AssertLoggedOutEverywhere();
 		}
 
 		[Fact]
@@ -97,22 +115,27 @@ namespace TELTATRO.CloudWpfKit.Tests
 		}
 
 		[Fact]
-		public async Task Title_bar_logs_in_through_the_controller_then_toggles_its_popup()
+		public async Task Title_bar_login_signs_in_the_host_client_too_and_the_pane_logs_both_out()
 		{
-			await SignInThroughTheLoginDialog();
+			Dialogs.UserName = NewUser();
+			Dialogs.Password = "secret";
 			var titleBar = new TitleBarLoginControlViewModel(Model, Controller);
-			Assert.False(titleBar.IsLoggedIn);
 			Assert.Equal(titleBar.LoginToolTipText, titleBar.ToolTipText);
 
 			titleBar.LoginCommand.Execute(null);
-			WaitFor(() => titleBar.IsLoggedIn);
-			Assert.Equal(UserName, Model.User.UserName);
+			WaitFor(() => Model.License != null);
+			Assert.True(titleBar.IsLoggedIn);
 			Assert.Equal(titleBar.LoggedInToolTipText, titleBar.ToolTipText);
+			await TorbeTraContainer.Shared.Resolve<IDraneMexClient>().RefreshLicenseStatus();
+			Assert.Equal(LicenseActivationType.Active, Model.License.LicenseActivationStatus);
 
 			titleBar.LoginCommand.Execute(null);
 			Assert.True(titleBar.IsPopUpOpen);
 			titleBar.LoginCommand.Execute(null);
 			Assert.False(titleBar.IsPopUpOpen);
+
+			await NewPane().OnCommandAsync(new CommandContext(new CloudLogoutCommand(), false));
+			await AssertLoggedOutEverywhere();
 		}
 
 		[Fact]

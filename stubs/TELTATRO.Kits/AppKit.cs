@@ -467,6 +467,48 @@ namespace TELTATRO.AppKit.WebBrowser
 	{
 		public int Version { get; set; }
 		public event EventHandler<WebBrowserScriptEventArgs> DataReceived;
+
+		/// <summary>What a page's script posts to the host object.</summary>
+		public void PostMessage(object data) => DataReceived?.Invoke(this, new WebBrowserScriptEventArgs { Data = data });
+	}
+
+	/// <summary>
+	/// The sign-in web page is not rebuilt: this browser stands in for it. It signs in on the online
+	/// service's replacement and, on success, does for the login dialog what the page does: it posts
+	/// the "login" message and keeps the session in the host's __Host-BearerToken cookie.
+	/// </summary>
+	public class SignInBrowser : IWebBrowser
+	{
+		readonly Func<string> address;
+		readonly List<BrowserCookie> cookies = new List<BrowserCookie>();
+
+		public SignInBrowser(Func<string> address) { this.address = address; }
+
+		public string Address => address();
+		public string ObjectForScriptingName { get; set; }
+		public object ObjectForScripting { get; set; }
+
+		public void ClearLocalStorage() => cookies.Clear();
+
+		public Task<List<BrowserCookie>> ReadCookiesAsync() => Task.FromResult(cookies.ToList());
+
+		/// <summary>Returns the service's message when it refuses the sign-in, else null.</summary>
+		public async Task<string> SignIn(string userName, string password)
+		{
+			var page = new Uri(Address);
+			var client = new CloudKit.DraneMexClient(page.AbsoluteUri, null);
+			var status = await client.Login(userName, password);
+			if (!status.Item1)
+				return status.Item2;
+			var host = page.Host == "" ? "localhost" : page.Host;
+			cookies.Add(new BrowserCookie { Name = "__Host-BearerToken", Domain = host, Value = Uri.EscapeDataString(client.RefreshTokenHandler.SessionToken.AccessToken) });
+			IDictionary<string, object> auth = new System.Dynamic.ExpandoObject(), data = new System.Dynamic.ExpandoObject();
+			auth["Host"] = host;
+			data["type"] = "login";
+			data["auth"] = auth;
+			(ObjectForScripting as WebBrowserScript)?.PostMessage(data);
+			return null;
+		}
 	}
 
 	public class WebBrowserScriptEventArgs : EventArgs

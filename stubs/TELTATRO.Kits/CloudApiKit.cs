@@ -184,11 +184,14 @@ namespace TELTATRO.CloudApiKit.ViewModels
 
 namespace TELTATRO.CloudApiKit
 {
-	/// <summary>The host's client of the online service, on the same store and the same model as the controller.</summary>
+	/// <summary>
+	/// The host's client of the online service, on the same store and the same model as the
+	/// controller. Login and logout are handed on to the container's IDraneMexProvider.
+	/// </summary>
 	public class DraneMexApiClient : IDraneMexClient
 	{
 		readonly DraneMexModel model;
-		DraneMexClient client;
+		readonly DraneMexClient client;
 
 		public DraneMexApiClient(DraneMexModel model)
 		{
@@ -196,23 +199,11 @@ namespace TELTATRO.CloudApiKit
 			client = new DraneMexClient(model.SelectedServerSubdomain.Api, null);
 		}
 
-		/// <summary>Shows the plug-in's login dialog and takes the session it hands back.</summary>
-		public async void Login()
-		{
-			var response = TorbeTraContainer.Shared.Resolve<IDialogService>().ShowLoginDialog();
-			if (response?.Success != true || response.Result == null)
-				return;
-			client = new DraneMexClient(response.Result.ApiUrl, null);
-			client.TakeSession(response.Result.AuthSession);
-			model.User = await client.GetCurrentUser();
-		}
+		static IDraneMexProvider Provider => TorbeTraContainer.Shared.Resolve<IDraneMexProvider>();
 
-		public Task LogoutAsync()
-		{
-			client.Logout();
-			model.CleanUp();
-			return Task.CompletedTask;
-		}
+		public async void Login() => await Provider.ShowLoginDialog();
+
+		public Task LogoutAsync() => Provider.LogoutAsync();
 
 		public async Task RefreshLicenseStatus()
 		{

@@ -34,21 +34,24 @@ namespace TELTATRO.CloudKit
 		public SessionToken SessionToken { get; set; }
 	}
 
-	/// <summary>The online service's client. Every answer is computed from the store that apiPath names.</summary>
+	/// <summary>
+	/// The online service's client. The replacement is the only server on this machine: every client
+	/// works on the store that DRANEMEX_STORE names, whatever address it is given, and shares that
+	/// store's one session, as a browser's cookies are one.
+	/// </summary>
 	public class DraneMexClient
 	{
 		const int PageSize = 5;
-		readonly DraneMexStore store;
+		static readonly ConcurrentDictionary<string, RefreshTokenHandler> sessions = new ConcurrentDictionary<string, RefreshTokenHandler>();
+		readonly DraneMexStore store = new DraneMexStore(CloudApiKit.Helpers.DraneMexConstants.StoreFolder);
 
 		public DraneMexClient(string apiPath, string clientId)
 		{
-			ApiPath = apiPath;
-			store = new DraneMexStore(new Url(apiPath).ToFileSystemPath());
 		}
 
-		public string ApiPath { get; }
+		public string ApiPath => store.Folder;
 
-		public RefreshTokenHandler RefreshTokenHandler { get; } = new RefreshTokenHandler();
+		public RefreshTokenHandler RefreshTokenHandler => sessions.GetOrAdd(store.Folder, _ => new RefreshTokenHandler());
 
 		Task<T> Read<T>(Func<StoreState, StoreUser, T> read)
 		{
