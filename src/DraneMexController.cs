@@ -447,10 +447,30 @@ namespace TELTATRO.CloudWpfKit
 			return await mClient.GetCommit (projectId, commitId);
 		}
 
+		/// <summary>
+		/// Looks up the online project of a bound project. A project with no online id keeps no
+		/// dashboard from the project before it.
+		/// </summary>
 		public async Task SetProjectInfoAsync (ISourceControlProject project)
 		{
 			if (project?.ContentCentralId != null)
 				await LookupProject ((int)project.ContentCentralId);
+			else
+			{
+				mModel.SelectedProject = null;
+				mModel.SelectedProjectInfo = null;
+				await SelectFirstActiveLicenseAsync ();
+			}
+		}
+
+		/// <summary>
+		/// Until a project's licence is looked up, the panes work on the first active licence, so
+		/// binding and importing have a licence to check.
+		/// </summary>
+		async Task SelectFirstActiveLicenseAsync ()
+		{
+			if (mModel.SelectedLicense == null)
+				mModel.SelectedLicense = (await GetUserLicenses (false))?.OrderBy (l => l.KeyLabel).FirstOrDefault ();
 		}
 
 		async Task GetUserPermissions(string userId)
@@ -1035,11 +1055,7 @@ namespace TELTATRO.CloudWpfKit
 			if (user != null)
 			{
 				await GetUserPermissions (user.Id);
-
-				// Until a project's licence is looked up, the panes work on the first active
-				// licence, so binding and importing have a licence to check.
-				if (mModel.SelectedLicense == null)
-					mModel.SelectedLicense = (await GetUserLicenses (false))?.OrderBy (l => l.KeyLabel).FirstOrDefault ();
+				await SelectFirstActiveLicenseAsync ();
 			}
 		}
 		

@@ -43,7 +43,7 @@ namespace TELTATRO.CloudWpfKit.Tests
 		}
 
 		protected readonly DraneMexStore Store = new DraneMexStore(DraneMexConstants.StoreFolder);
-		protected readonly DraneMexModel Model = new DraneMexModel();
+		protected readonly DraneMexModel Model;
 		protected readonly CatapultMdiEditor Editor = new CatapultMdiEditor();
 		protected readonly FakeDialogService Dialogs = new FakeDialogService();
 		protected readonly FakeProcessService Processes = new FakeProcessService();
@@ -57,6 +57,7 @@ namespace TELTATRO.CloudWpfKit.Tests
 		{
 			Application.Shared = new Application();
 			Application.Shared.Editors.Add(Editor);
+			Model = new DraneMexModel();
 			TorbeTraContainer.Shared = new TorbeTraContainer(new Container(c =>
 			{
 				c.For<IDraneMexProvider>().Use<DraneMexController>().Singleton();
@@ -113,10 +114,11 @@ namespace TELTATRO.CloudWpfKit.Tests
 		}
 
 		/// <summary>Binds a new local project through the controller, as the panes do after their dialog.</summary>
-		protected int BindLocalProject(CatapultProject project)
+		protected int BindLocalProject(CatapultProject project, string name = null)
 		{
 			var model = Controller.GetBindProjectModelAsync(project).Result;
 			model.SelectedLicense = model.UserLicenses[0];
+			model.ProjectName = name ?? model.ProjectName;
 			var status = Controller.BindProject(Editor, project, model);
 			Assert.True(status.WasBound, status.Error?.Message ?? status.Errors?[0].Message);
 			return (int)project.ContentCentralId;

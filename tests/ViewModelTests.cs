@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using TELTATRO.AppKit;
+using TELTATRO.CatapultProjectKit;
 using TELTATRO.CloudApiKit.Domain;
 using TELTATRO.CloudApiKit.Interfaces;
 using TELTATRO.CloudApiKit.Models;
@@ -14,6 +15,7 @@ using TELTATRO.CloudWpfKit.Controls.TitleBarAccount;
 using TELTATRO.CloudWpfKit.Model;
 using TELTATRO.CloudWpfKit.ViewModels;
 using TELTATRO.CoreKit;
+using TELTATRO.Kits;
 using Xunit;
 
 namespace TELTATRO.CloudWpfKit.Tests
@@ -60,14 +62,113 @@ namespace TELTATRO.CloudWpfKit.Tests
 
 			Dialogs.UserName = UserName;
 			pane.OnCommand(login);
-			WaitFor(() => Model.License != null);
+			WaitFor(() => Model.License != null && !Controller.PermissionsMap.IsEmpty);
 			Assert.Equal(UserName, Model.User.UserName);
-			Assert.NotEmpty(Controller.PermissionsMap);
 			await TorbeTraContainer.Shared.Resolve<IDraneMexClient>().RefreshLicenseStatus();
 			Assert.Equal(LicenseActivationType.Active, Model.License.LicenseActivationStatus);
 
 			await new TitleBarLoginControlViewModel(Model, Controller).OnCommandAsync(new CommandContext(new CloudLogoutCommand(), false));
 			await AssertLoggedOutEverywhere();
+		}
+
+		/// <summary>Binds the open project as the pane does after its dialog.</summary>
+		async Task<int> BindAsThePaneDoes(CatapultProject project, string name = null)
+		{
+			var hasLocalGit = project.HasLocalGitProvider;
+			var id = BindLocalProject(project, name);
+			if (!hasLocalGit)
+				await Controller.BindRepoToProjectAsync(Editor, project);
+			await Controller.SetProjectInfoAsync(project);
+			return id;
+		}
+
+		[Fact]
+		public async Task Pane_looks_up_the_open_project_on_login_and_on_open()
+		{
+			var pane = NewPane();
+			await LogInNewUser();
+			var bound = OpenLocalProject(Unique("Bound"));
+			await BindAsThePaneDoes(bound);
+			await Controller.LogoutAsync();
+			Editor.Open(bound.SourceUrl);
+
+			await LogIn();
+
+			WaitFor(() => Model.ProjectDashboard != null);
+			Assert.True(Enabled(pane, new CloudPushProjectCommand()));
+			OpenLocalProject(Unique("Plain"));
+			Assert.Null(Model.ProjectDashboard);
+			Assert.True(Enabled(pane, new CloudBindProjectCommand()));
+			Assert.False(Enabled(pane, new CloudPushProjectCommand()));
+		}
+
+		[Fact]
+		public async Task Reopened_project_with_another_remote_unbinds_only_central()
+		{
+			var pane = NewPane();
+			await LogInNewUser();
+			var project = OpenLocalProject(Unique("Origin"), "SourceControlBound=\"true\" SourceControlProviderType=\"Git\"", gitRepository: true);
+			GitCommand.Run(project.RootUrl.ToFileSystemPath(), "remote", "add", "origin", Path.Combine(Root, "origin.git"));
+			await BindAsThePaneDoes(project);
+			Editor.Open(project.SourceUrl);
+			WaitFor(() => Model.ProjectDashboard != null);
+
+			// The pane's first branch, confirmed.
+			Assert.True(Editor.SourceControlProvider == Editor.CloudProvider & Editor.CloudProvider.Remotes.Count > 1);
+			Editor.CloudProvider.RemoveRemote("central");
+			Editor.Project.ContentCentralId = null;
+			Controller.ClearProject();
+			await Controller.SetProjectInfoAsync(Editor.Project);
+
+			Assert.Equal(new[] { "origin" }, Editor.CloudProvider.Remotes.Keys);
+			Assert.True(Enabled(pane, new CloudBindProjectCommand()));
+			Assert.NotNull(Model.License);
+		}
+
+		[Fact]
+		public async Task Host_unbind_tells_the_provider_and_binding_again_works()
+		{
+			var pane = NewPane();
+			await LogInNewUser();
+			var project = OpenLocalProject(Unique("Central"));
+			await BindAsThePaneDoes(project);
+			Editor.Open(project.SourceUrl);
+			WaitFor(() => Model.ProjectDashboard != null);
+
+			Assert.False(Editor.SourceControlProvider == Editor.CloudProvider & Editor.CloudProvider.Remotes.Count > 1);
+			CommandRouter.TryInvoke(Application.Shared.PrimaryEditor, pane, new ProjectUnbindFromSourceControlCommand(), Editor.CloudProvider);
+			Assert.Null(Model.ProjectDashboard);
+			await Controller.SetProjectInfoAsync(Editor.Project);
+			Assert.True(Enabled(pane, new CloudBindProjectCommand()));
+			await TorbeTraContainer.Shared.Resolve<IDraneMexClient>().RefreshLicenseStatus();
+			Assert.Equal(LicenseActivationType.Active, Model.License.LicenseActivationStatus);
+
+			await BindAsThePaneDoes(Editor.Project, Unique("Again"));
+
+			Assert.True(Enabled(pane, new CloudPushProjectCommand()));
+		}
+
+		[Fact]
+		public async Task Push_of_a_reopened_project_reaches_the_online_repository_and_project()
+		{
+			var pane = NewPane();
+			await LogInNewUser();
+			var project = OpenLocalProject(Unique("Pushed"));
+			var id = await BindAsThePaneDoes(project);
+			Editor.Open(project.SourceUrl);
+			WaitFor(() => Model.ProjectDashboard != null);
+			var folder = project.RootUrl.ToFileSystemPath();
+			File.WriteAllText(Path.Combine(folder, "Content", "Topic.htm"), "<html><body>Changed</body></html>");
+			GitCommand.Run(folder, "commit", "-am", "Changed the topic");
+			DateTime UpdatedOn() => Store.Update(s => s.Projects.Single(p => p.Id == id).UpdatedOn);
+			var before = UpdatedOn();
+
+			// As the pane pushes through the editor's cloud provider.
+			Controller.SaveAuthentication(((ISourceControlProvider)Editor.CloudProvider).WorkingFolder);
+			new FileSourceControlPushCommand { DesiredRemote = "central" }.Execute(pane);
+
+			Assert.Equal(GitCommand.Run(folder, "rev-parse", "HEAD"), GitCommand.Run(RepositoryOf(id), "rev-parse", "master"));
+			Assert.True(UpdatedOn() > before);
 		}
 
 		[Fact]

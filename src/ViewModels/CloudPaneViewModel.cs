@@ -138,6 +138,10 @@ namespace TELTATRO.CloudWpfKit.ViewModels
 				case nameof(DraneMexModel.Project):
 					OnPropertyChanged(nameof(IsLoggedIn));
 					UpdateBrowserAddress();
+					// A login, or a project opened while logged in, looks the open project up. The
+					// lookup's own change of the dashboard starts none.
+					if (e.PropertyName != nameof(DraneMexModel.ProjectDashboard) && this.IsLoggedIn)
+						_ = (this.controller as DraneMexController)?.SetProjectInfoAsync(this.DraneMexModel.Project as ISourceControlProject);
 					break;
 			}
 		}
@@ -272,6 +276,9 @@ namespace TELTATRO.CloudWpfKit.ViewModels
 			}
 			else
 				CommandRouter.TryInvoke(Application.Shared.PrimaryEditor, this, new ProjectUnbindFromSourceControlCommand(), editor.CloudProvider);
+			// ClearProject also cleared the licence: the pane takes the first active one again, so
+			// binding again is not refused.
+			_ = (this.controller as DraneMexController)?.SetProjectInfoAsync(currentProject);
 			return true;
 		}
 

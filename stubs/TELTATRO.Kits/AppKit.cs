@@ -239,6 +239,7 @@ namespace TELTATRO.AppKit
 			(mdi.SourceControlProvider as IDisposable)?.Dispose();
 			mdi.SourceControlProvider = null;
 			mdi.CloudProvider = null;
+			mdi.DraneMexProvider?.ClearProject();
 			project.SourceControlProvider = null;
 			project.SourceControlBound = false;
 			project.SourceControlProviderType = null;
@@ -380,6 +381,13 @@ namespace TELTATRO.AppKit
 	}
 
 	public delegate void FileSetEventHandler(object sender, FileSetEventArgs e);
+
+	/// <summary>The remote a push went to.</summary>
+	public class PushEventArgs : EventArgs
+	{
+		public PushEventArgs(string remoteName) { RemoteName = remoteName; }
+		public string RemoteName { get; }
+	}
 
 	public interface ISourceControlProject : IProject
 	{

@@ -65,6 +65,7 @@ namespace TELTATRO.CloudApiKit.Interfaces
 		Task<IDistributedProvider> InitDatabaseAndAssignWorkdirAsync(IResponder responder, long id, IUrl workdir);
 		void SaveAuthentication(IUrl working);
 		void ClearProject();
+		void OnPushToRemote(string remoteName, int centralProjectID);
 		Task<List<PermissionModel>> GetUserPermissionsForLicense(int licenseID);
 	}
 
@@ -113,6 +114,10 @@ namespace TELTATRO.CloudApiKit.ViewModels
 		{
 			ServerAddresses.Servers.AddRange(Servers.Select(s => new DraneMexServerModel { Api = s.ApiPath, Portal = s.PortalPath }));
 			SelectedServer = ServerAddresses.Servers.First();
+			// The host's primary editor tells when it opens a project: the panes hear it as Project.
+			var editor = AppKit.Application.Shared?.PrimaryMdiEditor;
+			if (editor != null)
+				editor.FileOpened += (s, e) => OnPropertyChanged(nameof(Project));
 		}
 
 		public event EventHandler UserChanged;

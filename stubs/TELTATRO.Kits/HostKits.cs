@@ -115,6 +115,12 @@ namespace TELTATRO.CatapultMdiEditorKit
 			CloudProvider = null;
 			if (project.SourceControlBound && Directory.Exists(project.RootUrl.AddFolder(".git").ToFileSystemPath()))
 				SourceControlProvider = project.SourceControlProvider = Application.Shared.TryLoadSourceControlProvider(null, null, null, project.RootUrl, project.SourceControlProviderType, null, false);
+			// A project bound to the online service has its git provider, with the central remote, as its cloud provider.
+			if (SourceControlProvider?.HasTorbeTraCentralRemote == true)
+			{
+				CloudProvider = (IDistributedProvider)SourceControlProvider;
+				CloudProvider.PushEvent += OnSourceControlPushHandler;
+			}
 			OnFileOpened(url);
 		}
 
@@ -132,7 +138,17 @@ namespace TELTATRO.CatapultMdiEditorKit
 
 		public void OnMainThreadFileSetEvent(FileSetEventArgs e) { }
 
-		public void OnSourceControlPushHandler(object sender, EventArgs e) { }
+		/// <summary>Hands a push on to the online service's provider, as a background job; the provider heeds only the central remote.</summary>
+		public void OnSourceControlPushHandler(object sender, EventArgs e)
+		{
+			if (!(e is PushEventArgs push) || !(Project?.ContentCentralId is long id))
+				return;
+			using (var job = new ThreadProgressDialog())
+			{
+				job.BackgroundJob += (s, a) => DraneMexProvider?.OnPushToRemote(push.RemoteName, (int)id);
+				job.Run(this);
+			}
+		}
 	}
 }
 

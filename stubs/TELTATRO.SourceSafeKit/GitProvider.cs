@@ -110,7 +110,7 @@ namespace TELTATRO.SourceSafeKit
 		public void Push(string remoteName)
 		{
 			if (Git("push", remoteName, "HEAD:master") != null)
-				PushEvent?.Invoke(this, EventArgs.Empty);
+				PushEvent?.Invoke(this, new PushEventArgs(remoteName));
 		}
 
 		public void CloneRemote(Url remote, IUrl folder)
