@@ -82,6 +82,16 @@ namespace TELTATRO.CloudWpfKit.Tests
 			return id;
 		}
 
+		/// <summary>Binds the open project as the pane does, then reopens it: the pane looks it up, setting the licence last.</summary>
+		async Task<int> BindAndReopen(CatapultProject project)
+		{
+			var id = await BindAsThePaneDoes(project);
+			Controller.ClearProject();
+			Editor.Open(project.SourceUrl);
+			WaitFor(() => Model.License != null);
+			return id;
+		}
+
 		[Fact]
 		public async Task Pane_looks_up_the_open_project_on_login_and_on_open()
 		{
@@ -109,9 +119,7 @@ namespace TELTATRO.CloudWpfKit.Tests
 			await LogInNewUser();
 			var project = OpenLocalProject(Unique("Origin"), "SourceControlBound=\"true\" SourceControlProviderType=\"Git\"", gitRepository: true);
 			GitCommand.Run(project.RootUrl.ToFileSystemPath(), "remote", "add", "origin", Path.Combine(Root, "origin.git"));
-			await BindAsThePaneDoes(project);
-			Editor.Open(project.SourceUrl);
-			WaitFor(() => Model.ProjectDashboard != null);
+			await BindAndReopen(project);
 
 			// The pane's first branch, confirmed.
 			Assert.True(Editor.SourceControlProvider == Editor.CloudProvider & Editor.CloudProvider.Remotes.Count > 1);
@@ -131,9 +139,7 @@ namespace TELTATRO.CloudWpfKit.Tests
 			var pane = NewPane();
 			await LogInNewUser();
 			var project = OpenLocalProject(Unique("Central"));
-			await BindAsThePaneDoes(project);
-			Editor.Open(project.SourceUrl);
-			WaitFor(() => Model.ProjectDashboard != null);
+			await BindAndReopen(project);
 
 			Assert.False(Editor.SourceControlProvider == Editor.CloudProvider & Editor.CloudProvider.Remotes.Count > 1);
 			CommandRouter.TryInvoke(Application.Shared.PrimaryEditor, pane, new ProjectUnbindFromSourceControlCommand(), Editor.CloudProvider);
@@ -154,9 +160,7 @@ namespace TELTATRO.CloudWpfKit.Tests
 			var pane = NewPane();
 			await LogInNewUser();
 			var project = OpenLocalProject(Unique("Pushed"));
-			var id = await BindAsThePaneDoes(project);
-			Editor.Open(project.SourceUrl);
-			WaitFor(() => Model.ProjectDashboard != null);
+			var id = await BindAndReopen(project);
 			var folder = project.RootUrl.ToFileSystemPath();
 			File.WriteAllText(Path.Combine(folder, "Content", "Topic.htm"), "<html><body>Changed</body></html>");
 			GitCommand.Run(folder, "commit", "-am", "Changed the topic");
