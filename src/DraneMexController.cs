@@ -469,8 +469,10 @@ namespace TELTATRO.CloudWpfKit
 		/// </summary>
 		async Task SelectFirstActiveLicenseAsync ()
 		{
+			var first = (await GetUserLicenses (false))?.OrderBy (l => l.KeyLabel).FirstOrDefault ();
+			// A project's licence looked up meanwhile is kept.
 			if (mModel.SelectedLicense == null)
-				mModel.SelectedLicense = (await GetUserLicenses (false))?.OrderBy (l => l.KeyLabel).FirstOrDefault ();
+				mModel.SelectedLicense = first;
 		}
 
 		async Task GetUserPermissions(string userId)
