@@ -41,6 +41,13 @@ namespace TELTATRO.CloudWpfKit.Tests
 			Assert.False(await new DraneMexClient(Model.SelectedServerSubdomain.Api, null).Authorize());
 		}
 
+		/// <summary>Bind refreshes the licence through the host's client and goes on only while it is active.</summary>
+		async Task AssertBindsLicenceCheckPasses()
+		{
+			await TorbeTraContainer.Shared.Resolve<IDraneMexClient>().RefreshLicenseStatus();
+			Assert.Equal(LicenseActivationType.Active, Model.License.LicenseActivationStatus);
+		}
+
 		[Fact]
 		public async Task Pane_login_signs_in_the_controller_too_and_the_title_bar_logs_both_out()
 		{
@@ -64,8 +71,7 @@ namespace TELTATRO.CloudWpfKit.Tests
 			pane.OnCommand(login);
 			WaitFor(() => Model.License != null && !Controller.PermissionsMap.IsEmpty);
 			Assert.Equal(UserName, Model.User.UserName);
-			await TorbeTraContainer.Shared.Resolve<IDraneMexClient>().RefreshLicenseStatus();
-			Assert.Equal(LicenseActivationType.Active, Model.License.LicenseActivationStatus);
+			await AssertBindsLicenceCheckPasses();
 
 			await new TitleBarLoginControlViewModel(Model, Controller).OnCommandAsync(new CommandContext(new CloudLogoutCommand(), false));
 			await AssertLoggedOutEverywhere();
@@ -146,8 +152,7 @@ namespace TELTATRO.CloudWpfKit.Tests
 			Assert.Null(Model.ProjectDashboard);
 			await Controller.SetProjectInfoAsync(Editor.Project);
 			Assert.True(Enabled(pane, new CloudBindProjectCommand()));
-			await TorbeTraContainer.Shared.Resolve<IDraneMexClient>().RefreshLicenseStatus();
-			Assert.Equal(LicenseActivationType.Active, Model.License.LicenseActivationStatus);
+			await AssertBindsLicenceCheckPasses();
 
 			await BindAsThePaneDoes(Editor.Project, Unique("Again"));
 
@@ -231,8 +236,7 @@ namespace TELTATRO.CloudWpfKit.Tests
 			WaitFor(() => Model.License != null);
 			Assert.True(titleBar.IsLoggedIn);
 			Assert.Equal(titleBar.LoggedInToolTipText, titleBar.ToolTipText);
-			await TorbeTraContainer.Shared.Resolve<IDraneMexClient>().RefreshLicenseStatus();
-			Assert.Equal(LicenseActivationType.Active, Model.License.LicenseActivationStatus);
+			await AssertBindsLicenceCheckPasses();
 
 			titleBar.LoginCommand.Execute(null);
 			Assert.True(titleBar.IsPopUpOpen);
