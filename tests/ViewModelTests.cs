@@ -131,12 +131,22 @@ namespace TELTATRO.CloudWpfKit.Tests
 			Assert.True(Editor.SourceControlProvider == Editor.CloudProvider & Editor.CloudProvider.Remotes.Count > 1);
 			Editor.CloudProvider.RemoveRemote("central");
 			Editor.Project.ContentCentralId = null;
+			Editor.Project.Save();
 			Controller.ClearProject();
 			await Controller.SetProjectInfoAsync(Editor.Project);
 
 			Assert.Equal(new[] { "origin" }, Editor.CloudProvider.Remotes.Keys);
 			Assert.True(Enabled(pane, new CloudBindProjectCommand()));
 			Assert.NotNull(Model.License);
+
+			// Opened again, the project is unbound and keeps its other remote.
+			Assert.DoesNotContain("ContentCentralId", File.ReadAllText(project.SourceUrl.ToFileSystemPath()));
+			Editor.Open(project.SourceUrl);
+			WaitFor(() => Model.License != null);
+			Assert.Null(Model.ProjectDashboard); // Unbind is off without a dashboard.
+			Assert.True(Enabled(pane, new CloudBindProjectCommand()));
+			Assert.False(Enabled(pane, new CloudPushProjectCommand()));
+			Assert.Equal(new[] { "origin" }, ((IDistributedProvider)Editor.SourceControlProvider).Remotes.Keys);
 		}
 
 		[Fact]

@@ -272,6 +272,7 @@ namespace TELTATRO.CloudWpfKit.ViewModels
 				// Clearing the id turns off push and turns bind back on in the update handlers,
 				// because both test ContentCentralId.
 				currentProject.ContentCentralId = null;
+				currentProject.Save();
 				this.controller.ClearProject();
 			}
 			else
