@@ -101,7 +101,7 @@ namespace TELTATRO.CloudWpfKit
 
         private void ValidateEntries()
         {
-            OkButton.IsEnabled = !string.IsNullOrEmpty(ProjectName.Text) && mModel.SelectedLicense != null;
+            OkButton.IsEnabled = (mModel.BindType != BindProjectType.New || !string.IsNullOrEmpty(ProjectName.Text)) && mModel.SelectedLicense != null;
         }
 
 

@@ -247,7 +247,7 @@ namespace TELTATRO.CloudWpfKit
             using (var progDB = new ThreadProgressDialog())
             {
                 progDB.InitLocalizedStrings();
-                progDB.Name = S.Get(24, "Getting project information...");
+                progDB.Text = S.Get(24, "Getting project information...");
                 // A cancel in the dialog aborts the lookup thread.
                 progDB.AbortBackgroundThreadOnCancel = true;
 
@@ -334,7 +334,7 @@ namespace TELTATRO.CloudWpfKit
             ISourceControlProvider scprovider = project.SourceControlProvider;
             if (scprovider != null)
             {
-                if (Application.Shared.PrimaryMdiEditor.TryCheckOut(project.SourceUrl.ToUrlList(), CheckOutAction.Automatic) != DialogAllResult.Cancel)
+                if (Application.Shared.PrimaryMdiEditor.TryCheckOut(project.SourceUrl.ToUrlList(), CheckOutAction.Automatic) == DialogAllResult.Cancel)
                 {
                     return true;
                 }
@@ -785,13 +785,13 @@ namespace TELTATRO.CloudWpfKit
             }
             else if (Application.Shared.PrimaryMdiEditor.SaveDirtyContainedEditors(true, false))
             {
-                // CloudSync is looked up by name, and exceptions from it are swallowed.
+                // CloudSync is looked up by name, and exceptions from it are reported.
                 var m = cso.GetType().GetMethod("CloudSync");
                 try
                 {
                     m.Invoke(cso, null);
                 }
-                catch (Exception) { }
+                catch (Exception e) { UA.ReportException((e.InnerException ?? e).Message); }
             }
             return true;
         }

@@ -687,8 +687,9 @@ namespace TELTATRO.CloudWpfKit
 			licenses = t.Result;
 
 			// Permissions and projects are prefetched for every activated licence so the
-			// bind window can switch licences without further server calls.
-			foreach (var lic in licenses)
+			// bind window can switch licences without further server calls. A null list, checked
+			// again below, prefetches nothing.
+			foreach (var lic in licenses ?? new List<LicenseSimpleModel> ())
 			{
 				var t3 = GetUserPermissionsForLicense(lic.Id);
 				t3.Wait();
@@ -1493,7 +1494,7 @@ namespace TELTATRO.CloudWpfKit
 			using (var tpd = new ThreadProgressDialog())
 			{
 				tpd.InitLocalizedStrings();
-				tpd.Name = S.Get(20, "Logging In");
+				tpd.Text = S.Get(20, "Logging In");
 				tpd.AbortBackgroundThreadOnCancel = true;
 
 				tpd.BackgroundJob += (arg, sender) =>
@@ -1518,14 +1519,15 @@ namespace TELTATRO.CloudWpfKit
 					}
 					catch (Exception e)
 					{
+						error = e;
 					}
 				};
 
 				tpd.Run(window);
 			}
 
-			// A failed or cancelled login always shows an error. error stays null here, so only a
-			// service message produces specific text.
+			// A failed or cancelled login always shows an error: a service message, or the
+			// exception from the background job.
 			if (!loginStatus.Item1)
 			{
                 var ua = new UserAssistent();

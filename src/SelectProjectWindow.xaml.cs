@@ -96,6 +96,11 @@ namespace TELTATRO.CloudWpfKit
 			ProjectCache = new ConcurrentDictionary<int, List<ProjectSimplifiedWithTeamAndUserModel>>();
 			ProjectPermissionsCache = new ConcurrentDictionary<int, List<PermissionModel>>();
 
+			if (DraneMexController == null)
+			{
+				return;
+			}
+
 			using( ThreadProgressDialog cpd = new ThreadProgressDialog() )
 			{
 				cpd.InitLocalizedStrings();
@@ -139,11 +144,10 @@ namespace TELTATRO.CloudWpfKit
 				};
 
 				// Any result other than OK, such as a cancel, closes this window with a false
-				// result.
+				// result once it is shown.
 				if (cpd.Run(Application.Shared.PrimaryEditor) != System.Windows.Forms.DialogResult.OK)
 				{
-					DialogResult = false;
-					Close();
+					Loaded += (sender, args) => DialogResult = false;
 				}
 			}
 

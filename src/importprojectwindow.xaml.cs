@@ -192,11 +192,11 @@ namespace TELTATRO.CloudWpfKit
 
         protected override void OnClosed(EventArgs e)
         {
-            // Runs without calling base.OnClosed; it only resets the shared static model for the
-            // next opening.
+            // Resets the shared static model for the next opening.
             ImportProjectModel.SelectedFolder = null;
             ImportProjectModel.FoundProjects.Clear();
             ImportProjectModel.Progress.Log.Clear();
+            base.OnClosed(e);
         }
 
         private void mFolderBrowse_Click(object sender, RoutedEventArgs e)
@@ -254,63 +254,71 @@ namespace TELTATRO.CloudWpfKit
                 // of the import and restored at the end.
                 executionContext.IConsole = new ProgressConsole { Progress = ImportProjectModel.Progress, Dispatcher = this.Dispatcher };
 
-                this.Dispatcher.Invoke(() =>
+                try
                 {
-                    ImportProjectModel.CurrentPane = progress;
-                });
-
-                var importPath = new Url(ImportProjectModel.SelectedFolder, ImportProjectModel.DraneMexModel.SelectedProject.Name);
-                // A unique name avoids writing into an existing folder when the same project was
-                // imported before.
-                importPath = CoreKit.FileSystem.Shared.GenerateUniqueUrl(importPath);
-                executionContext.LogOutput(string.Format(S.Get(82, "Importing project '{0}' to '{1}'"), ImportProjectModel.DraneMexModel.SelectedProject.Name, importPath.ToFileSystemPath()));
-
-                // Update the project import path list as we are about to invoke a synchronous function
-                this.Dispatcher.Invoke(() =>
-                {
-                    if (!ImportProjectModel.ImportFolders.Contains(importPath.ToBaseUrl().ToNormalizedPlainPath().ToFileSystemPath()))
-                        ImportProjectModel.ImportFolders.Add(importPath.ToBaseUrl().ToNormalizedPlainPath().ToFileSystemPath());
-                    Registry.Shared.SetList(
-                        "DialogSettings/TELTATRO.CatapultGettingStartedKit.SelectProjectFolderDialogPage version.1/Values_sync_attribute_Folder",
-                        new StringList(ImportProjectModel.ImportFolders.ToArray()));
-                });
-
-                var importTask = CloudController.ImportProject(Application.Shared.PrimaryEditor, ImportProjectModel.DraneMexModel, importPath);
-                // Blocking is acceptable here because this runs on the BackgroundWorker thread,
-                // not the UI thread.
-                importTask.Wait();
-                var importResult = importTask.Result;
-                if (importResult)
-                {
-                    executionContext.LogOutput(string.Format(S.Get(83, "Importing of project '{0}' to '{1}' succeeded."), ImportProjectModel.DraneMexModel.SelectedProject.Name, importPath.ToFileSystemPath()));
-                    executionContext.LogOutput(string.Format(S.Get(84, "Searching for projects to load...")));
-                    // Search for projects
-                    var results = CoreKit.FileSystem.Shared.CollectFiles(importPath, "*.flprj", FileTreeOperation.DEPTH_FIRST);
                     this.Dispatcher.Invoke(() =>
                     {
-                        ImportProjectModel.FoundProjects.Clear();
-                        ImportProjectModel.FoundProjects.AddRange(results.ToFileSystemPathStringList());
+                        ImportProjectModel.CurrentPane = progress;
                     });
 
-                    executionContext.LogOutput(string.Format(S.Get(85, "Found {0} projects."), results.Count));
-                    DockPanel open = null;
+                    var importPath = new Url(ImportProjectModel.SelectedFolder, ImportProjectModel.DraneMexModel.SelectedProject.Name);
+                    // A unique name avoids writing into an existing folder when the same project was
+                    // imported before.
+                    importPath = CoreKit.FileSystem.Shared.GenerateUniqueUrl(importPath);
+                    executionContext.LogOutput(string.Format(S.Get(82, "Importing project '{0}' to '{1}'"), ImportProjectModel.DraneMexModel.SelectedProject.Name, importPath.ToFileSystemPath()));
+
+                    // Update the project import path list as we are about to invoke a synchronous function
                     this.Dispatcher.Invoke(() =>
                     {
-                        open = Resources[OPEN_PANE_KEY] as DockPanel;
-                        open.DataContext = ImportProjectModel;
-                        if (ImportProjectModel.FoundProjects.Count > 0)
-                            ImportProjectModel.SelectedProjectFile = ImportProjectModel.FoundProjects.First();
-                        ImportProjectModel.CurrentPane = open;
+                        if (!ImportProjectModel.ImportFolders.Contains(importPath.ToBaseUrl().ToNormalizedPlainPath().ToFileSystemPath()))
+                            ImportProjectModel.ImportFolders.Add(importPath.ToBaseUrl().ToNormalizedPlainPath().ToFileSystemPath());
+                        Registry.Shared.SetList(
+                            "DialogSettings/TELTATRO.CatapultGettingStartedKit.SelectProjectFolderDialogPage version.1/Values_sync_attribute_Folder",
+                            new StringList(ImportProjectModel.ImportFolders.ToArray()));
                     });
-                }
-                else
-                {
-                    executionContext.LogOutput(String.Format(S.Get(86, "Failed to import '{0}'"), ImportProjectModel.DraneMexModel.SelectedProject.Name));
-                }
 
-                // An exception thrown by the import skips this line and leaves the progress
-                // console in place.
-                executionContext.IConsole = prevConsole;
+                    var importTask = CloudController.ImportProject(Application.Shared.PrimaryEditor, ImportProjectModel.DraneMexModel, importPath);
+                    // Blocking is acceptable here because this runs on the BackgroundWorker thread,
+                    // not the UI thread.
+                    importTask.Wait();
+                    var importResult = importTask.Result;
+                    if (importResult)
+                    {
+                        executionContext.LogOutput(string.Format(S.Get(83, "Importing of project '{0}' to '{1}' succeeded."), ImportProjectModel.DraneMexModel.SelectedProject.Name, importPath.ToFileSystemPath()));
+                        executionContext.LogOutput(string.Format(S.Get(84, "Searching for projects to load...")));
+                        // Search for projects
+                        var results = CoreKit.FileSystem.Shared.CollectFiles(importPath, "*.flprj", FileTreeOperation.DEPTH_FIRST);
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            ImportProjectModel.FoundProjects.Clear();
+                            ImportProjectModel.FoundProjects.AddRange(results.ToFileSystemPathStringList());
+                        });
+
+                        executionContext.LogOutput(string.Format(S.Get(85, "Found {0} projects."), results.Count));
+                        DockPanel open = null;
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            open = Resources[OPEN_PANE_KEY] as DockPanel;
+                            open.DataContext = ImportProjectModel;
+                            if (ImportProjectModel.FoundProjects.Count > 0)
+                                ImportProjectModel.SelectedProjectFile = ImportProjectModel.FoundProjects.First();
+                            ImportProjectModel.CurrentPane = open;
+                        });
+                    }
+                    else
+                    {
+                        executionContext.LogOutput(String.Format(S.Get(86, "Failed to import '{0}'"), ImportProjectModel.DraneMexModel.SelectedProject.Name));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    executionContext.LogOutput(String.Format(S.Get(86, "Failed to import '{0}'"), ImportProjectModel.DraneMexModel.SelectedProject.Name) + " " + ex.GetBaseException().Message);
+                }
+                finally
+                {
+                    // Restored even when the import throws.
+                    executionContext.IConsole = prevConsole;
+                }
             };
             consoleJob.RunWorkerAsync();
         }
@@ -358,8 +366,18 @@ namespace TELTATRO.CloudWpfKit
 
                 Dispatcher.Invoke(() =>
                     {
-                        // Reads ShowImportBlockedMessage before it is updated below, so the value
-                        // from the previous check takes part in this one.
+                        // With license permissions loaded but no project permissions yet, the
+                        // blocked message stays hidden until a project has been checked.
+                        if (LicensePermissions != null && ProjectPermissions == null)
+                        {
+                            ImportProjectModel.ShowImportBlockedMessage = false;
+                        }
+                        else
+                        {
+                            ImportProjectModel.ShowImportBlockedMessage = !canImportProject;
+                        }
+
+                        // Reads ShowImportBlockedMessage as updated above for this check.
                         ImportProjectModel.EnableImport = (folderExists && 
                                                            ImportProjectModel.DraneMexModel.User != null && 
                                                            ImportProjectModel.DraneMexModel.SelectedLicense != null && 
@@ -371,17 +389,6 @@ namespace TELTATRO.CloudWpfKit
                         ImportProjectModel.ShowDualBoundMessage = dualBound;
 
                         ImportProjectModel.DraneMexModel.EnableProjectSelection = true;
-
-                        // With license permissions loaded but no project permissions yet, the
-                        // blocked message stays hidden until a project has been checked.
-                        if (LicensePermissions != null && ProjectPermissions == null)
-                        {
-                            ImportProjectModel.ShowImportBlockedMessage = false;
-                        }
-                        else
-                        {
-                            ImportProjectModel.ShowImportBlockedMessage = !canImportProject;
-                        }
                     });
             }).Start();
         }

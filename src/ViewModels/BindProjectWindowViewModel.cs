@@ -225,14 +225,14 @@ namespace TELTATRO.CloudWpfKit.ViewModels
                 var allowedProjectName = new string(Array.FindAll(chars, c => Char.IsLetterOrDigit(c) || Char.IsWhiteSpace(c) || c == '-' || c == '_' || c == '.'));
                 var letterOrDigitName = new string(Array.FindAll(chars, c => Char.IsLetterOrDigit(c)));
 
-                // Applied to the letters and digits only. For "Projet_é1", letterOrDigitName is
-                // "Projeté1", which fails because of "é".
+                // Applied to the letters and digits, then to the first character. For "Projet_é1",
+                // letterOrDigitName is "Projeté1", which fails because of "é", but "P" passes.
                 var regex = new Regex(@"^[a-zA-Z0-9]+$");
 
                 // A name whose letters and digits are all ASCII passes only if it starts with a
                 // letter, digit or '_'. A name made only of '-' or '.' gives an empty
                 // letterOrDigitName, and the regex requires at least one character, so it fails.
-                if (!regex.IsMatch(letterOrDigitName) || (allowedProjectName.Length != projectName.Length) || (!Char.IsLetterOrDigit(projectName[0]) && (projectName[0] != '_')))
+                if ((!regex.IsMatch(letterOrDigitName) && !regex.IsMatch(projectName.Substring(0, 1))) || (allowedProjectName.Length != projectName.Length) || (!Char.IsLetterOrDigit(projectName[0]) && (projectName[0] != '_')))
                 {
                     // This one calls MessageBox directly, bypassing messageBoxService.
                     MessageBox.Show(InvalidCharactersMessage, GlobalVariables.ProgramTitle, MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -256,11 +256,10 @@ namespace TELTATRO.CloudWpfKit.ViewModels
 
 			var currentProject = editor.GetCurrentProject() as ISourceControlProject;
 
-			// Uses a non-short-circuit '&', so CloudProvider.Remotes is read even when the cloud
-			// provider is not the active one. Only in that case, when more than one remote exists,
-			// is the cloud remote removed here. Otherwise the whole binding is handed to the
-			// general unbind command.
-			var removeCloudActive = editor.SourceControlProvider == editor.CloudProvider & editor.CloudProvider.Remotes.Count > 1;
+			// CloudProvider.Remotes is read only when the cloud provider is the active one. Only in
+			// that case, when more than one remote exists, is the cloud remote removed here.
+			// Otherwise the whole binding is handed to the general unbind command.
+			var removeCloudActive = editor.SourceControlProvider == editor.CloudProvider && editor.CloudProvider.Remotes.Count > 1;
 			if (removeCloudActive)
 			{
 				if (this.messageBoxService.Show(this.removeBinding, GlobalVariables.ProgramTitle, MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
@@ -599,8 +598,9 @@ namespace TELTATRO.CloudWpfKit.ViewModels
 					{
 						cloudSyncMethod.Invoke(cloudProv, null);
 					}
-					catch (Exception)
+					catch (Exception e)
 					{
+						Application.Shared.PrimaryEditor.UA.ReportException((e.InnerException ?? e).Message);
 					}
 				}
 			}

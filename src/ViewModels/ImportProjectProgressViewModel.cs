@@ -92,8 +92,8 @@ namespace TELTATRO.CloudWpfKit.ViewModels
 
             destination =  FileSystem.Shared.GenerateUniqueUrl(destination);
 
-            // The controller's console is swapped for the import and restored at the end; an
-            // exception from the import skips the restore.
+            // The controller's console is swapped for the import and restored at the end, even
+            // when the import throws.
             var existing = DraneMexController.ExecContext.IConsole;
 
             DraneMexController.ExecContext.IConsole = new ProgressConsole()
@@ -102,60 +102,65 @@ namespace TELTATRO.CloudWpfKit.ViewModels
                 Dispatcher = System.Windows.Application.Current.Dispatcher,
             };
 
-            // Output log
-
-            LogOutput(string.Format(importingProjectString, importSettings.SelectedProject.Name, destination.ToFileSystemPath()));
-
-            // Remembers the parent folder of the destination in the folder list, without
-            // duplicates, and persists the whole list to the registry.
-            if (!importSettings.ImportFolders.Contains(destination.ToBaseUrl().ToNormalizedPlainPath().ToFileSystemPath()))
+            try
             {
-                importSettings.ImportFolders.Add(destination.ToBaseUrl().ToNormalizedPlainPath().ToFileSystemPath());
-            }
+                // Output log
 
-            Registry.Shared.SetList(importSettings.RegistryPath, new StringList(importSettings.ImportFolders.ToArray()));
+                LogOutput(string.Format(importingProjectString, importSettings.SelectedProject.Name, destination.ToFileSystemPath()));
 
-            var model = new ImportDraneMexModel()
-            {
-                SelectedLicense = importSettings.SelectedLicense,
-                SelectedProject = importSettings.SelectedProject,
-                UserProjects = importSettings.UserProjects,
-                User = importSettings.User,
-            };
-
-            bool importResult = await DraneMexController.ImportProject(Application.Shared.PrimaryEditor, model, destination);
-
-            if (importResult)
-            {
-                LogOutput(string.Format(importSucceedString, model.SelectedProject.Name, destination.ToFileSystemPath()));
-
-                LogOutput(searchingProjectsMessage);
-
-                // Short pauses let the user read each status line before the page moves on.
-                await Task.Delay(TimeSpan.FromSeconds(0.5));
-
-                // Searches the destination and its subfolders for every '*.flprj' file; each path
-                // is appended to the list handed to the open page.
-                var projejct = FileSystem.Shared.CollectFiles(destination, "*.flprj", FileTreeOperation.AcceptDescent);
-                foreach (Url url in projejct)
+                // Remembers the parent folder of the destination in the folder list, without
+                // duplicates, and persists the whole list to the registry.
+                if (!importSettings.ImportFolders.Contains(destination.ToBaseUrl().ToNormalizedPlainPath().ToFileSystemPath()))
                 {
-                    ImportedProjectFiles.Add(url.ToFileSystemPath());
+                    importSettings.ImportFolders.Add(destination.ToBaseUrl().ToNormalizedPlainPath().ToFileSystemPath());
                 }
 
-                LogOutput(string.Format(foundProjectsMessage, projejct.Count));
+                Registry.Shared.SetList(importSettings.RegistryPath, new StringList(importSettings.ImportFolders.ToArray()));
 
-                await Task.Delay(TimeSpan.FromSeconds(0.5));
+                var model = new ImportDraneMexModel()
+                {
+                    SelectedLicense = importSettings.SelectedLicense,
+                    SelectedProject = importSettings.SelectedProject,
+                    UserProjects = importSettings.UserProjects,
+                    User = importSettings.User,
+                };
 
-                // Moves to the next page only on success; on failure the page stays with the error
-                // logged.
-                RequestNext?.Invoke(this, null);
+                bool importResult = await DraneMexController.ImportProject(Application.Shared.PrimaryEditor, model, destination);
+
+                if (importResult)
+                {
+                    LogOutput(string.Format(importSucceedString, model.SelectedProject.Name, destination.ToFileSystemPath()));
+
+                    LogOutput(searchingProjectsMessage);
+
+                    // Short pauses let the user read each status line before the page moves on.
+                    await Task.Delay(TimeSpan.FromSeconds(0.5));
+
+                    // Searches the destination and its subfolders for every '*.flprj' file; each path
+                    // is appended to the list handed to the open page.
+                    var projejct = FileSystem.Shared.CollectFiles(destination, "*.flprj", FileTreeOperation.AcceptDescent);
+                    foreach (Url url in projejct)
+                    {
+                        ImportedProjectFiles.Add(url.ToFileSystemPath());
+                    }
+
+                    LogOutput(string.Format(foundProjectsMessage, projejct.Count));
+
+                    await Task.Delay(TimeSpan.FromSeconds(0.5));
+
+                    // Moves to the next page only on success; on failure the page stays with the error
+                    // logged.
+                    RequestNext?.Invoke(this, null);
+                }
+                else
+                {
+                    LogOutput(string.Format(S.Get(86, "Failed to import '{0}'"), importSettings.SelectedProject.Name));
+                }
             }
-            else
+            finally
             {
-                LogOutput(string.Format(S.Get(86, "Failed to import '{0}'"), importSettings.SelectedProject.Name));
+                DraneMexController.ExecContext.IConsole = existing;
             }
-
-            DraneMexController.ExecContext.IConsole = existing;
         }
 
         void LogOutput(string message)

@@ -293,7 +293,6 @@ namespace TELTATRO.AppKit
 	public class ThreadProgressDialog : IDisposable
 	{
 		public string Text { get; set; }
-		public string Name { get; set; }
 		public bool DelayVisibility { get; set; }
 		public bool AbortBackgroundThreadOnCancel { get; set; }
 
